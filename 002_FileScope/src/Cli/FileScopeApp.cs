@@ -58,13 +58,12 @@ internal static class FileScopeApp
 
         // The '!' holds because Parse returns options without a path only when help or version is
         // set, and both have returned above.
-        var request = new InspectionRequest
+        var request = new FileInspectionRequest(options.Path!)
         {
-            Path = options.Path!,
             ComputeSha256 = options.ComputeSha256,
             VerifySignature = options.VerifySignature,
             ReadMarkOfTheWeb = options.ReadMarkOfTheWeb,
-            AllowCloudFileContentDownload = options.AllowCloudDownload,
+            AllowCloudDownload = options.AllowCloudDownload,
         };
 
         FileInspectionResult result;
@@ -72,7 +71,7 @@ internal static class FileScopeApp
         {
             // The inspector is created only here, so invalid command lines, help and version never
             // construct one.
-            result = await createInspector().InspectAsync(request, cancellationToken);
+            result = await createInspector().InspectAsync(request, cancellationToken: cancellationToken);
         }
         catch (OperationCanceledException)
         {
@@ -103,20 +102,20 @@ internal static class FileScopeApp
     /// <summary>The exit code for a result. Findings alone never change it.</summary>
     internal static int ExitCodeFor(FileInspectionResult result)
     {
-        // Any status other than Inspected gives 3, whatever the other layers say.
-        if (result.Status != InspectionStatus.Inspected)
+        // Any status other than Completed gives 3, whatever the other layers say.
+        if (result.Status != InspectionStatus.Completed)
         {
             return 3;
         }
 
         // Layers that were skipped or cannot apply do not count. For example, --no-hash gives
         // NotRequested, which is not listed, so a fully read file still returns 0. An Unrecognized
-        // type is also complete; only Unknown marks it missing.
-        var incomplete = result.Stability == ContentStability.ChangedDuringInspection
-            || result.Type.Status == FileTypeStatus.Unknown
-            || result.Hash.Status is HashStatus.Changed or HashStatus.Unavailable
-            || result.Signature.Status is SignatureStatus.CouldNotVerify or SignatureStatus.CouldNotRead
-            || result.MarkOfTheWeb.Status == MarkOfTheWebStatus.CouldNotRead;
+        // type is also complete; only Unavailable marks it missing.
+        var incomplete = result.Stability == ContentStability.Changed
+            || result.Type.Status == FileTypeStatus.Unavailable
+            || result.Hash.Status is HashStatus.FileChanged or HashStatus.Unavailable
+            || result.Signature.Status is SignatureStatus.Unverifiable or SignatureStatus.Inaccessible
+            || result.MarkOfTheWeb.Status == MarkOfTheWebStatus.Unavailable;
 
         return incomplete ? 4 : 0;
     }

@@ -43,7 +43,7 @@ internal sealed class HumanRenderer
 
         // The later sections are skipped because they would only show empty states for a file that
         // was never read.
-        if (result.Status == InspectionStatus.Inspected)
+        if (result.Status == InspectionStatus.Completed)
         {
             RenderType(result);
             RenderHash(result.Hash);
@@ -111,19 +111,19 @@ internal sealed class HumanRenderer
     /// </summary>
     private static string StatusText(FileInspectionResult result) => result.Status switch
     {
-        InspectionStatus.Inspected => result.Stability switch
+        InspectionStatus.Completed => result.Stability switch
         {
-            ContentStability.ExclusiveAccess => "Inspected (other programs could not write to it while it was read)",
-            ContentStability.ReadOnlyByOthers => "Inspected (another program had it open for writing; no change detected)",
-            ContentStability.ChangedDuringInspection => "Inspected, but the file CHANGED while it was read",
+            ContentStability.Stable => "Inspected (other programs could not write to it while it was read)",
+            ContentStability.NoChangeDetected => "Inspected (another program had it open for writing; no change detected)",
+            ContentStability.Changed => "Inspected, but the file CHANGED while it was read",
             _ => "Inspected",
         },
         InspectionStatus.NotFound => "Not found",
         InspectionStatus.AccessDenied => "Access denied",
-        InspectionStatus.FileInUseAndNotReadable => "In use by another program",
+        InspectionStatus.InUse => "In use by another program",
         InspectionStatus.NotAFile => "Not a file",
         InspectionStatus.InvalidPath => "Invalid path",
-        InspectionStatus.CloudOnly => "Online-only cloud file (content not downloaded)",
+        InspectionStatus.OnlineOnly => "Online-only cloud file (content not downloaded)",
         _ => "Could not be inspected",
     };
 
@@ -151,7 +151,7 @@ internal sealed class HumanRenderer
         }
         else
         {
-            // Every status other than Unrecognized and Empty, including Unknown, is shown as
+            // Every status other than Unrecognized and Empty, including Unavailable, is shown as
             // unreadable content.
             Line("Type", type.Status switch
             {
@@ -168,7 +168,7 @@ internal sealed class HumanRenderer
         var extension = result.Extension;
         var extensionText = extension.Status switch
         {
-            ExtensionCheckStatus.Matches => "consistent",
+            ExtensionCheckStatus.Consistent => "consistent",
             ExtensionCheckStatus.Mismatch => "MISMATCH",
             ExtensionCheckStatus.NoExtension => "none",
             _ => "not compared",
@@ -189,7 +189,7 @@ internal sealed class HumanRenderer
         {
             HashStatus.Computed => hash.Sha256,
             HashStatus.NotRequested => "not calculated (--no-hash)",
-            HashStatus.Changed => "withheld: the file changed while it was read",
+            HashStatus.FileChanged => "withheld: the file changed while it was read",
             _ => "unavailable",
         };
         Line("SHA-256", value);
@@ -215,14 +215,14 @@ internal sealed class HumanRenderer
         var status = signature.Status switch
         {
             SignatureStatus.Valid => "Valid" + source,
-            SignatureStatus.Unsigned => "Not signed",
-            SignatureStatus.Invalid => "INVALID" + source + (signature.Problem == SignatureProblem.ContentChanged
+            SignatureStatus.NotSigned => "Not signed",
+            SignatureStatus.Invalid => "INVALID" + source + (signature.Problem == SignatureProblem.ContentModified
                 ? ": the file was changed after signing"
                 : ": the signature is damaged"),
-            SignatureStatus.UntrustedPublisher => "Not trusted on this computer" + source,
-            SignatureStatus.CouldNotVerify => "Could not be verified",
-            SignatureStatus.CouldNotRead => "Could not be read",
-            SignatureStatus.NotSupported => "Not applicable: this format cannot carry an Authenticode signature",
+            SignatureStatus.Untrusted => "Not trusted on this computer" + source,
+            SignatureStatus.Unverifiable => "Could not be verified",
+            SignatureStatus.Inaccessible => "Could not be read",
+            SignatureStatus.Unsupported => "Not applicable: this format cannot carry an Authenticode signature",
             _ => "Not checked",
         };
         Line("Status", status);
@@ -277,7 +277,7 @@ internal sealed class HumanRenderer
         }
 
         // The note is left out only when no verification was attempted.
-        if (signature.Status is not (SignatureStatus.NotChecked or SignatureStatus.NotSupported))
+        if (signature.Status is not (SignatureStatus.NotChecked or SignatureStatus.Unsupported))
         {
             Line("Note", "Verified offline against this computer's trusted certificates; revocation was not checked online.");
         }
@@ -292,9 +292,9 @@ internal sealed class HumanRenderer
         {
             MarkOfTheWebStatus.Present when mark.ZoneId is not null => $"Present: {FileScope.Core.Inspection.FindingsBuilder.ZoneName(mark)} zone (ZoneId {mark.ZoneId.Value.ToString(CultureInfo.InvariantCulture)})",
             MarkOfTheWebStatus.Present => "Present, but without a valid zone",
-            MarkOfTheWebStatus.NotPresent => "None recorded (this does not mean the file is trustworthy)",
-            MarkOfTheWebStatus.NotSupported => "Not possible on this file system",
-            MarkOfTheWebStatus.CouldNotRead => "Could not be read",
+            MarkOfTheWebStatus.Absent => "None recorded (this does not mean the file is trustworthy)",
+            MarkOfTheWebStatus.Unsupported => "Not possible on this file system",
+            MarkOfTheWebStatus.Unavailable => "Could not be read",
             _ => "Not checked",
         };
         Line("Status", status);

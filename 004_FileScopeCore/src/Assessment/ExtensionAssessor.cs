@@ -1,6 +1,6 @@
 /*
  * Decides whether a file name's extension agrees with the identified content, and returns an
- * ExtensionCheck whose status is Unknown, NotAssessed, Consistent or Mismatch together with a
+ * ExtensionCheck whose status is NoExtension, NotAssessed, Consistent or Mismatch together with a
  * ready-to-show explanation. Assess runs a fixed chain of early returns: a missing extension, no
  * usable reading, a generic extension, an accepted extension, too little confidence, then an
  * accepting alternative, and only after all of them a mismatch. Accepts is the single test of
@@ -63,11 +63,11 @@ public static class ExtensionAssessor
         if (string.IsNullOrEmpty(extension))
         {
             // This check runs before the reading test, so a name without an extension is always
-            // Unknown and never NotAssessed, whatever the content status; Extension is left unset
+            // NoExtension and never NotAssessed, whatever the content status; Extension is left unset
             // in this result.
             return new ExtensionCheck
             {
-                Status = ExtensionCheckStatus.Unknown,
+                Status = ExtensionCheckStatus.NoExtension,
                 ExpectedExtensions = expectedExtensions,
                 Explanation = reading is null
                     ? "The name has no extension."
@@ -81,7 +81,7 @@ public static class ExtensionAssessor
             // Identified or Ambiguous result whose Match is null.
             return NotAssessed(extension, expectedExtensions, type.Status switch
             {
-                FileTypeStatus.NotChecked => "The file is empty, so there is no content to compare the extension with.",
+                FileTypeStatus.Empty => "The file is empty, so there is no content to compare the extension with.",
                 FileTypeStatus.Unavailable => "The content could not be read, so the extension was not compared.",
                 _ => "The content's type was not recognised, so the extension was not compared.",
             });

@@ -142,6 +142,9 @@ internal static partial class ArchiveRules
         }
     }
 
+    /// <summary>The RAR 5 marker block, "Rar!\x1A\x07\x01\x00".</summary>
+    private static ReadOnlySpan<byte> Rar5 => "Rar!\u001A\u0007\u0001\0"u8;
+
     private static Candidate High(KnownFileType type, string evidence, string? details = null) =>
         new(type, IdentificationConfidence.High, 0, evidence, details);
 }

@@ -73,7 +73,7 @@ public static class FileTypeDetector
         {
             return new FileTypeResult
             {
-                Status = FileTypeStatus.Unrecognised,
+                Status = FileTypeStatus.Unrecognized,
                 BytesExamined = inspected.Length,
                 Detail = "No known file signature matched. Many legitimate formats have none, so this says nothing about whether the file is safe.",
             };
@@ -93,7 +93,7 @@ public static class FileTypeDetector
 
         return new FileTypeResult
         {
-            Status = conflict ? FileTypeStatus.Conflict : FileTypeStatus.Determined,
+            Status = conflict ? FileTypeStatus.Ambiguous : FileTypeStatus.Identified,
             Match = primary.ToMatch(),
             Alternatives = alternatives.Select(candidate => candidate.ToMatch()).ToArray(),
             BytesExamined = inspected.Length,

@@ -88,17 +88,17 @@ internal static class KnownFileTypes
 	/// both and the extension alone does not pick one of them.
 	/// </summary>
 	internal static readonly KnownFileType MachO = Define("macho", "Mach-O executable or library (macOS, iOS)", FileScope.Contracts.FileTypeCategory.Executable, "application/x-mach-binary", [".dylib", ".bundle", ".o", ".so", ".kext"]);
-	internal static readonly KnownFileType JavaClass = Define("java-class", "Java class file", FileScope.Contracts.FileTypeCategory.Code, "application/java-vm", [".class"]);
-	internal static readonly KnownFileType WebAssembly = Define("wasm", "WebAssembly module", FileScope.Contracts.FileTypeCategory.Code, "application/wasm", [".wasm"]);
-	internal static readonly KnownFileType Dex = Define("dex", "Android Dalvik executable", FileScope.Contracts.FileTypeCategory.Code, "application/vnd.android.dex", [".dex", ".odex"]);
+	internal static readonly KnownFileType JavaClass = Define("java-class", "Java class file", FileScope.Contracts.FileTypeCategory.Script, "application/java-vm", [".class"]);
+	internal static readonly KnownFileType WebAssembly = Define("wasm", "WebAssembly module", FileScope.Contracts.FileTypeCategory.Script, "application/wasm", [".wasm"]);
+	internal static readonly KnownFileType Dex = Define("dex", "Android Dalvik executable", FileScope.Contracts.FileTypeCategory.Script, "application/vnd.android.dex", [".dex", ".odex"]);
 	/// <summary>
 	/// A null media type is allowed here, as it is for OpenDocument, NuGetPackage, Cursor, IsoMedia
 	/// and others. FileTypeInfo.MediaType then holds null rather than any fallback value.
 	/// </summary>
-	internal static readonly KnownFileType ShebangScript = Define("script", "Script with an interpreter line (#!)", FileScope.Contracts.FileTypeCategory.Code, null, [".sh", ".bash", ".py", ".pl", ".rb", ".js", ".mjs", ".php", ".zsh", ".ksh", ".csh", ".tcl", ".lua", ".awk", ".command", ".ps1"]);
+	internal static readonly KnownFileType ShebangScript = Define("script", "Script with an interpreter line (#!)", FileScope.Contracts.FileTypeCategory.Script, null, [".sh", ".bash", ".py", ".pl", ".rb", ".js", ".mjs", ".php", ".zsh", ".ksh", ".csh", ".tcl", ".lua", ".awk", ".command", ".ps1"]);
 	internal static readonly KnownFileType Shortcut = Define("lnk", "Windows shortcut", FileScope.Contracts.FileTypeCategory.Shortcut, "application/x-ms-shortcut", [".lnk"]);
 	internal static readonly KnownFileType InternetShortcut = Define("url-shortcut", "Internet shortcut", FileScope.Contracts.FileTypeCategory.Shortcut, "application/x-mswinurl", [".url", ".website"]);
-	internal static readonly KnownFileType RegistryScript = Define("reg-script", "Registry import file", FileScope.Contracts.FileTypeCategory.Configuration, "text/x-ms-regedit", [".reg"]);
+	internal static readonly KnownFileType RegistryScript = Define("reg-script", "Registry import file", FileScope.Contracts.FileTypeCategory.SystemData, "text/x-ms-regedit", [".reg"]);
 
 	// Documents.
 	internal static readonly KnownFileType Pdf = Define("pdf", "PDF document", FileScope.Contracts.FileTypeCategory.Document, "application/pdf", [".pdf", ".ai"]);
@@ -236,15 +236,15 @@ internal static class KnownFileTypes
 	internal static readonly KnownFileType Woff2 = Define("woff2", "WOFF2 web font", FileScope.Contracts.FileTypeCategory.Font, "font/woff2", [".woff2"]);
 
 	// Data.
-	internal static readonly KnownFileType Sqlite = Define("sqlite", "SQLite database", FileScope.Contracts.FileTypeCategory.Data, "application/vnd.sqlite3", [".sqlite", ".sqlite3", ".db", ".db3", ".sdb", ".s3db", ".sqlitedb"]);
-	internal static readonly KnownFileType AccessDatabase = Define("access", "Microsoft Access database", FileScope.Contracts.FileTypeCategory.Data, "application/x-msaccess", [".mdb", ".accdb", ".mde", ".accde"]);
-	internal static readonly KnownFileType OutlookDataFile = Define("pst", "Outlook data file", FileScope.Contracts.FileTypeCategory.Data, "application/vnd.ms-outlook", [".pst", ".ost"]);
+	internal static readonly KnownFileType Sqlite = Define("sqlite", "SQLite database", FileScope.Contracts.FileTypeCategory.Database, "application/vnd.sqlite3", [".sqlite", ".sqlite3", ".db", ".db3", ".sdb", ".s3db", ".sqlitedb"]);
+	internal static readonly KnownFileType AccessDatabase = Define("access", "Microsoft Access database", FileScope.Contracts.FileTypeCategory.Database, "application/x-msaccess", [".mdb", ".accdb", ".mde", ".accde"]);
+	internal static readonly KnownFileType OutlookDataFile = Define("pst", "Outlook data file", FileScope.Contracts.FileTypeCategory.Database, "application/vnd.ms-outlook", [".pst", ".ost"]);
 	/// <summary>
-	/// Shares .reg with RegistryScript, and both entries carry the Configuration category.
+	/// Shares .reg with RegistryScript, and both entries carry the SystemData category.
 	/// </summary>
-	internal static readonly KnownFileType RegistryHive = Define("registry-hive", "Windows registry hive", FileScope.Contracts.FileTypeCategory.Configuration, null, [".dat", ".hve", ".hiv", ".reg", ".sav"]);
-	internal static readonly KnownFileType EventLog = Define("evtx", "Windows event log", FileScope.Contracts.FileTypeCategory.Configuration, null, [".evtx"]);
-	internal static readonly KnownFileType Minidump = Define("minidump", "Windows memory dump", FileScope.Contracts.FileTypeCategory.Configuration, "application/x-dmp", [".dmp", ".mdmp", ".hdmp"]);
+	internal static readonly KnownFileType RegistryHive = Define("registry-hive", "Windows registry hive", FileScope.Contracts.FileTypeCategory.SystemData, null, [".dat", ".hve", ".hiv", ".reg", ".sav"]);
+	internal static readonly KnownFileType EventLog = Define("evtx", "Windows event log", FileScope.Contracts.FileTypeCategory.SystemData, null, [".evtx"]);
+	internal static readonly KnownFileType Minidump = Define("minidump", "Windows memory dump", FileScope.Contracts.FileTypeCategory.SystemData, "application/x-dmp", [".dmp", ".mdmp", ".hdmp"]);
 
 	// Text and markup.
 	internal static readonly KnownFileType Xml = Define("xml", "XML document", FileScope.Contracts.FileTypeCategory.Text, "application/xml", [".xml", ".xaml", ".config", ".csproj", ".props", ".targets", ".xsd", ".xsl", ".xslt", ".plist", ".manifest", ".resx", ".svg", ".rss", ".atom"]);

@@ -79,7 +79,7 @@ internal static class MediaRules
             // Both forms are tested again here only to set the confidence: the bare two-byte
             // codestream signature is Likely, while the 12-byte container box is High.
             candidates.Add(new(KnownFileTypes.JpegXl,
-                header.StartsWith([0xFF, 0x0A]) ? IdentificationConfidence.Likely : IdentificationConfidence.High, 0,
+                header.StartsWith([0xFF, 0x0A]) ? IdentificationConfidence.Medium : IdentificationConfidence.High, 0,
                 "Starts with a JPEG XL signature."));
         }
 
@@ -135,7 +135,7 @@ internal static class MediaRules
             return;
         }
 
-        candidates.Add(new(isIcon ? KnownFileTypes.Icon : KnownFileTypes.Cursor, IdentificationConfidence.Likely, 0,
+        candidates.Add(new(isIcon ? KnownFileTypes.Icon : KnownFileTypes.Cursor, IdentificationConfidence.Medium, 0,
             "Starts with a " + (isIcon ? "icon" : "cursor") + " directory of "
             + count.ToString(CultureInfo.InvariantCulture) + " image(s) whose first entry points inside the file."));
     }
@@ -176,7 +176,7 @@ internal static class MediaRules
             // nothing is added.
             if (header.HasAt(4, "moov"u8) || header.HasAt(4, "mdat"u8) || header.HasAt(4, "wide"u8))
             {
-                candidates.Add(new(KnownFileTypes.QuickTime, IdentificationConfidence.Likely, 0,
+                candidates.Add(new(KnownFileTypes.QuickTime, IdentificationConfidence.Medium, 0,
                     "Starts with a \"" + header.AsciiAt(4, 4) + "\" box, as older QuickTime files do."));
             }
 
@@ -205,14 +205,14 @@ internal static class MediaRules
         // hence Likely.
         if (header.StartsWith("ID3"u8) && header.TryByte(3, out var id3Version) && id3Version is >= 2 and <= 4)
         {
-            candidates.Add(new(KnownFileTypes.Mp3, IdentificationConfidence.Likely, 0,
+            candidates.Add(new(KnownFileTypes.Mp3, IdentificationConfidence.Medium, 0,
                 "Starts with an ID3v2." + id3Version.ToString(CultureInfo.InvariantCulture) + " tag, which normally precedes MP3 audio."));
         }
         else if (IsMpegAudioFrameHeader(in header))
         {
             // A bare frame header is tried only when no ID3 tag was found, and it matches by
             // chance more easily, so it is only Possible.
-            candidates.Add(new(KnownFileTypes.Mp3, IdentificationConfidence.Possible, 0,
+            candidates.Add(new(KnownFileTypes.Mp3, IdentificationConfidence.Low, 0,
                 "Starts with what looks like an MPEG audio frame header."));
         }
 
@@ -245,8 +245,8 @@ internal static class MediaRules
         {
             // Both document type names are searched for past offset 0 within the first 64 bytes;
             // if both appear WebM wins, and an EBML file naming neither adds no candidate.
-            var isWebM = header.IndexOf("webm"u8, maximumOffset: 64) > 0;
-            var isMatroska = header.IndexOf("matroska"u8, maximumOffset: 64) > 0;
+            var isWebM = header.IndexOf("webm"u8, limit: 64) > 0;
+            var isMatroska = header.IndexOf("matroska"u8, limit: 64) > 0;
             if (isWebM || isMatroska)
             {
                 candidates.Add(High(isWebM ? KnownFileTypes.WebM : KnownFileTypes.Matroska,
@@ -261,7 +261,7 @@ internal static class MediaRules
 
         if (header.StartsWith([0x00, 0x00, 0x01, 0xBA]))
         {
-            candidates.Add(new(KnownFileTypes.MpegProgramStream, IdentificationConfidence.Likely, 0,
+            candidates.Add(new(KnownFileTypes.MpegProgramStream, IdentificationConfidence.Medium, 0,
                 "Starts with an MPEG program stream pack header 0x000001BA."));
         }
 
@@ -270,7 +270,7 @@ internal static class MediaRules
         if (header.TryByte(0, out var transportByte) && transportByte == 0x47 && header.Length >= 188 * 4
             && header.Bytes[188] == 0x47 && header.Bytes[376] == 0x47 && header.Bytes[564] == 0x47)
         {
-            candidates.Add(new(KnownFileTypes.MpegTransportStream, IdentificationConfidence.Likely, 0,
+            candidates.Add(new(KnownFileTypes.MpegTransportStream, IdentificationConfidence.Medium, 0,
                 "Has the MPEG transport stream sync byte 0x47 every 188 bytes."));
         }
     }
@@ -306,7 +306,7 @@ internal static class MediaRules
             // The table count at offset 4 must be 4 to 64, and searchRange must be 16 times the
             // largest power of two not above it: for 12 tables Log2 gives 3.58, truncated to 3, so
             // searchRange must be 16 * 8 = 128.
-            candidates.Add(new(KnownFileTypes.TrueType, IdentificationConfidence.Likely, 0,
+            candidates.Add(new(KnownFileTypes.TrueType, IdentificationConfidence.Medium, 0,
                 "Starts with the TrueType version 1.0 and a consistent table directory of " + tables.ToString(CultureInfo.InvariantCulture) + " tables."));
         }
 

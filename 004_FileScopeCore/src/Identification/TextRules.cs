@@ -33,48 +33,48 @@ internal static class TextRules
             // "#!/bin/sh\r\n" gives "/bin/sh"; it goes into the details only when 1 to 120
             // characters long.
             var interpreter = (end < 0 ? leading[2..] : leading[2..end]).Trim();
-            candidates.Add(new(KnownFileTypes.ShebangScript, IdentificationConfidence.Likely, 0,
+            candidates.Add(new(KnownFileTypes.ShebangScript, IdentificationConfidence.Medium, 0,
                 "Starts with an interpreter line \"#!\", which marks a script.",
                 interpreter.Length > 0 && interpreter.Length <= 120 ? "interpreter \"" + DisplayText.Escape(interpreter, 120) + "\"" : null));
         }
         else if (leading.StartsWith("Windows Registry Editor Version 5.00", StringComparison.Ordinal)
             || leading.StartsWith("REGEDIT4", StringComparison.Ordinal))
         {
-            candidates.Add(new(KnownFileTypes.RegistryScript, IdentificationConfidence.Likely, 0,
-                "Starts with a registry import header; opening it asks Windows to change registry settings.", details: encoding));
+            candidates.Add(new(KnownFileTypes.RegistryScript, IdentificationConfidence.Medium, 0,
+                "Starts with a registry import header; opening it asks Windows to change registry settings.", Details: encoding));
         }
         else if (leading.StartsWith("[InternetShortcut]", StringComparison.OrdinalIgnoreCase))
         {
-            candidates.Add(new(KnownFileTypes.InternetShortcut, IdentificationConfidence.Likely, 0,
-                "Starts with an \"[InternetShortcut]\" section.", details: encoding));
+            candidates.Add(new(KnownFileTypes.InternetShortcut, IdentificationConfidence.Medium, 0,
+                "Starts with an \"[InternetShortcut]\" section.", Details: encoding));
         }
         else if (leading.StartsWith("-----BEGIN ", StringComparison.Ordinal))
         {
-            candidates.Add(new(KnownFileTypes.Pem, IdentificationConfidence.Likely, 0,
-                "Starts with a PEM \"-----BEGIN\" line.", details: encoding));
+            candidates.Add(new(KnownFileTypes.Pem, IdentificationConfidence.Medium, 0,
+                "Starts with a PEM \"-----BEGIN\" line.", Details: encoding));
         }
         else if (LooksLikeHtml(leading))
         {
-            candidates.Add(new(KnownFileTypes.Html, IdentificationConfidence.Likely, 0,
-                "Starts with an HTML document type or <html> element.", details: encoding));
+            candidates.Add(new(KnownFileTypes.Html, IdentificationConfidence.Medium, 0,
+                "Starts with an HTML document type or <html> element.", Details: encoding));
         }
         else if (leading.StartsWith("<svg", StringComparison.OrdinalIgnoreCase)
             || (leading.StartsWith("<?xml", StringComparison.Ordinal) && leading.Contains("<svg", StringComparison.Ordinal)))
         {
             // HTML is tested first and SVG before generic XML, so an XML declaration followed
             // anywhere in the sample by "<svg" is reported as SVG rather than Xml.
-            candidates.Add(new(KnownFileTypes.Svg, IdentificationConfidence.Likely, 0,
-                "XML text containing an <svg> element.", details: encoding));
+            candidates.Add(new(KnownFileTypes.Svg, IdentificationConfidence.Medium, 0,
+                "XML text containing an <svg> element.", Details: encoding));
         }
         else if (leading.StartsWith("<?xml", StringComparison.Ordinal))
         {
-            candidates.Add(new(KnownFileTypes.Xml, IdentificationConfidence.Likely, 0,
-                "Starts with an XML declaration \"<?xml\".", details: encoding));
+            candidates.Add(new(KnownFileTypes.Xml, IdentificationConfidence.Medium, 0,
+                "Starts with an XML declaration \"<?xml\".", Details: encoding));
         }
         else
         {
-            candidates.Add(new(KnownFileTypes.Text, IdentificationConfidence.Possible, 0,
-                "The first bytes decode as " + encoding + " text with no binary content.", details: encoding));
+            candidates.Add(new(KnownFileTypes.Text, IdentificationConfidence.Low, 0,
+                "The first bytes decode as " + encoding + " text with no binary content.", Details: encoding));
         }
     }
 
@@ -120,9 +120,9 @@ internal static class TextRules
 
             // The sample may end in the middle of a multi-byte character, so only that
             // ending may be dropped; a genuinely invalid sequence still fails here.
-            var valid = Utf8PrefixLength(payload, allowTruncatedEnd: header.Length < header.FileLength || payload.Length == TextSample);
+            var valid = Utf8PrefixLength(payload, allowTruncatedEnd: header.Length < header.FileLength || decodable.Length == TextSample);
             // valid is the count of bytes to decode; trailing bytes are forgiven only when fewer
-            // bytes were read than the file holds or when the payload fills all 8192 sample bytes.
+            // bytes were read than the file holds or when the sample fills all 8192 bytes.
             if (valid < 0)
             {
                 return false;

@@ -22,7 +22,7 @@ public static class FindingsBuilder
         // Content findings only describe content that was actually read; when that
         // was not possible, the rest of the assessment would be a guess from the name
         // alone and would repeat what the notice above already says.
-        if (result.Status == InspectionStatus.Ok)
+        if (result.Status == InspectionStatus.Completed)
         {
             var runsCode = RunsCode(result.Type);
             AddTypeFindings(result, runsCode, findings);
@@ -53,17 +53,17 @@ public static class FindingsBuilder
         var metadata = result.Metadata;
         switch (result.Status)
         {
-            case InspectionStatus.Ok:
+            case InspectionStatus.Completed:
                 switch (result.Stability)
                 {
-                    case ContentStability.Modified:
+                    case ContentStability.Changed:
                         Add(findings, "content-changed", FindingSeverity.Warning, FindingArea.File,
                             "File changed during inspection",
                             "The file was modified while FileScope read it, so the results may mix two versions and no " +
                             "hash is reported. Inspect it again once whatever is writing to it has finished.");
                         break;
 
-                    case ContentStability.Unverifiable:
+                    case ContentStability.NoChangeDetected:
                         Add(findings, "open-for-writing", FindingSeverity.Info, FindingArea.File,
                             "Another program is writing to the file",
                             "Another program had the file open for writing, so FileScope could not stop changes while " +
@@ -126,7 +126,7 @@ public static class FindingsBuilder
     {
         InspectionStatus.NotFound => "File not found",
         InspectionStatus.AccessDenied => "Access denied",
-        InspectionStatus.Busy => "File in use",
+        InspectionStatus.InUse => "File in use",
         InspectionStatus.NotAFile => "Not a file",
         InspectionStatus.InvalidPath => "Path cannot be used",
         _ => "Inspection failed"
@@ -159,14 +159,14 @@ public static class FindingsBuilder
 
         if (FileNames.HasPaddingBeforeExtension(name))
         {
-            Add(findings, "padded-name", FindingSeverity.Caution, FindingArea.Name,
+            Add(findings, "padded-name", FindingSeverity.Notice, FindingArea.Name,
                 "Name contains a long run of spaces",
                 "A long run of spaces can push the real extension out of view in narrow columns and dialogs.");
         }
 
         if (FileNames.EndsWithDotOrSpace(name))
         {
-            Add(findings, "trailing-dot-or-space", FindingSeverity.Caution, FindingArea.Name,
+            Add(findings, "trailing-dot-or-space", FindingSeverity.Notice, FindingArea.Name,
                 "Name ends in a dot or a space",
                 "Most Windows programs silently remove a trailing dot or space when opening a file, so they may open " +
                 "a different file with a similar name, or fail. FileScope inspected the file exactly as named.");
@@ -178,29 +178,29 @@ public static class FindingsBuilder
         var type = result.Type;
         switch (type.Status)
         {
-            case FileTypeStatus.Unknown:
-                Add(findings, "type-unrecognized", FindingSeverity.Info, FindingArea.Content,
+            case FileTypeStatus.Unrecognized:
+                Add(findings, "type-unrecognized", FindingSeverity.Info, FindingArea.Type,
                     "Format not recognised",
                     "FileScope does not recognise this format. Many legitimate data formats have no signature, so this " +
                     "says nothing about whether the file is safe.");
                 break;
 
             case FileTypeStatus.Unavailable:
-                Add(findings, "type-unavailable", FindingSeverity.Warning, FindingArea.Content,
+                Add(findings, "type-unavailable", FindingSeverity.Warning, FindingArea.Type,
                     "Content could not be read", type.Detail ?? "The start of the file could not be read, so its type is unknown.");
                 break;
 
             case FileTypeStatus.Ambiguous:
-                Add(findings, "type-ambiguous", FindingSeverity.Caution, FindingArea.Content,
+                Add(findings, "type-ambiguous", FindingSeverity.Notice, FindingArea.Type,
                     "Content fits more than one format",
                     $"The content is valid as {Describe(type.Match)} and also as " +
                     $"{string.Join(" and ", type.Alternatives.Select(Describe))}. Different programs may treat it differently.");
                 break;
 
-            case FileTypeStatus.Success when type.Alternatives.Count > 0:
+            case FileTypeStatus.Identified when type.Alternatives.Count > 0:
                 // Recognised, but the content also matches another format's signature. FileScope
                 // cannot recognise every format, so the match may be a chance coincidence.
-                Add(findings, "additional-format", FindingSeverity.Caution, FindingArea.Content,
+                Add(findings, "additional-format", FindingSeverity.Notice, FindingArea.Type,
                     "Contains another format's signature",
                     $"Besides {Describe(type.Match)}, the content also matches " +
                     $"{string.Join(" and ", type.Alternatives.Select(alternative => $"{alternative.Type.Name} ({alternative.Evidence.TrimEnd('.')})"))}. " +
@@ -222,7 +222,7 @@ public static class FindingsBuilder
                 _ =>
                     $"The content is code for an interpreter or virtual machine ({match.Type.Name}). Running it gives it the same access as you have."
             };
-            Add(findings, "runs-code", FindingSeverity.Caution, FindingArea.Content, "Can run code", description);
+            Add(findings, "runs-code", FindingSeverity.Notice, FindingArea.Type, "Can run code", description);
         }
     }
 
@@ -236,14 +236,14 @@ public static class FindingsBuilder
         }
 
         var risky = match.Type.Category is FileTypeCategory.Executable or FileTypeCategory.Script or FileTypeCategory.Shortcut;
-        Add(findings, "extension-mismatch", risky ? FindingSeverity.Warning : FindingSeverity.Caution,
+        Add(findings, "extension-mismatch", risky ? FindingSeverity.Warning : FindingSeverity.Notice,
             FindingArea.Extension, risky ? "Program code with a non-program extension" : "Extension does not match the content",
             result.Extension.Explanation);
     }
 
     private static void AddHashFindings(HashResult hash, List<InspectionFinding> findings)
     {
-        if (hash.Status is HashStatus.Failed)
+        if (hash.Status is HashStatus.Unavailable)
         {
             Add(findings, "hash-unavailable", FindingSeverity.Warning, FindingArea.Hash,
                 "Hash could not be calculated", hash.Detail ?? "The file could not be read completely.");
@@ -268,20 +268,20 @@ public static class FindingsBuilder
                     "who published the file, not that it is safe.");
                 break;
 
-            case SignatureStatus.Unsigned:
+            case SignatureStatus.NotSigned:
                 if (runsCode)
                 {
-                    Add(findings, "not-signed", FindingSeverity.Caution, FindingArea.Signature, "Not signed",
+                    Add(findings, "not-signed", FindingSeverity.Notice, FindingArea.Signature, "Not signed",
                         "This file can run code but carries no Authenticode signature, and no security catalog on this " +
                         "computer lists it, so there is no way to confirm who published it. Many legitimate programs " +
                         "are unsigned.");
                 }
                 break;
 
-            case SignatureStatus.Tampered:
+            case SignatureStatus.Invalid:
                 Add(findings, "signature-invalid", FindingSeverity.Warning, FindingArea.Signature,
                     "Signature does not match the file",
-                    (signature.Problem == SignatureProblem.FileChanged
+                    (signature.Problem == SignatureProblem.ContentModified
                         ? "The file was changed after it was signed."
                         : "The file's signature is damaged or not a valid signature.") + publisher + problem);
                 break;
@@ -291,14 +291,14 @@ public static class FindingsBuilder
                     "Signature not trusted", UntrustedReason(signature.Problem) + publisher + problem);
                 break;
 
-            case SignatureStatus.Unverified:
+            case SignatureStatus.Unverifiable:
                 Add(findings, "signature-unverifiable", FindingSeverity.Warning, FindingArea.Signature,
                     "Signature could not be checked",
                     "Windows could not reach a verdict on the signature, so FileScope cannot say whether the file is " +
                     "signed." + problem);
                 break;
 
-            case SignatureStatus.InspectionFailed:
+            case SignatureStatus.Inaccessible:
                 Add(findings, "signature-inaccessible", FindingSeverity.Warning, FindingArea.Signature,
                     "Signature could not be read",
                     "The file could not be read for signature verification." + problem);
@@ -311,20 +311,20 @@ public static class FindingsBuilder
         SignatureProblem.UntrustedRoot =>
             "The signature matches the file, but its certificate does not lead to a root this computer trusts, as is " +
             "typical of self-signed certificates.",
-        SignatureProblem.BrokenChain =>
+        SignatureProblem.IncompleteChain =>
             "The signature matches the file, but its certificate chain could not be completed from what is on this " +
             "computer.",
-        SignatureProblem.UntrustedChain =>
+        SignatureProblem.ExplicitlyDistrusted =>
             "The signature matches the file, but a certificate in its chain is explicitly marked as untrusted on this " +
             "computer.",
-        SignatureProblem.ExpiredCertificate =>
+        SignatureProblem.Expired =>
             "The signature matches the file, but its certificate had expired or was not yet valid, and no trusted " +
             "timestamp shows it was signed while valid.",
-        SignatureProblem.RevokedCertificate =>
+        SignatureProblem.Revoked =>
             "The signature matches the file, but a certificate in its chain has been revoked.",
-        SignatureProblem.NotValidForPurpose =>
+        SignatureProblem.NotValidForCodeSigning =>
             "The signature matches the file, but its certificate is not valid for signing code.",
-        SignatureProblem.PolicyRejected =>
+        SignatureProblem.DisallowedByPolicy =>
             "This computer's security policy does not accept this signature.",
         _ => "The signature is present, but this computer does not trust it."
     };
@@ -337,7 +337,7 @@ public static class FindingsBuilder
                 if (mark.Zone is SecurityZone.Internet or SecurityZone.RestrictedSites)
                 {
                     var origin = mark.HostUrl is { Length: > 0 } url ? $" It was downloaded from \"{DisplayText.Escape(url, 300)}\"." : string.Empty;
-                    Add(findings, "downloaded", FindingSeverity.Caution, FindingArea.Origin,
+                    Add(findings, "downloaded", FindingSeverity.Notice, FindingArea.MarkOfTheWeb,
                         mark.Zone == SecurityZone.Internet ? "Came from the internet" : "Came from a restricted site",
                         "Windows recorded that this file came from the " +
                         $"{(mark.Zone == SecurityZone.Internet ? "internet" : "Restricted sites zone")}.{origin} Windows and " +
@@ -346,19 +346,19 @@ public static class FindingsBuilder
                 }
                 else if (mark.ZoneId is null)
                 {
-                    Add(findings, "mark-of-the-web-malformed", FindingSeverity.Caution, FindingArea.Origin,
+                    Add(findings, "mark-of-the-web-malformed", FindingSeverity.Notice, FindingArea.MarkOfTheWeb,
                         "Unreadable Mark-of-the-Web",
                         "The file has a Zone.Identifier stream, but it does not contain a valid zone. " + (mark.Detail ?? string.Empty));
                 }
                 else
                 {
-                    Add(findings, "mark-of-the-web", FindingSeverity.Info, FindingArea.Origin,
+                    Add(findings, "mark-of-the-web", FindingSeverity.Info, FindingArea.MarkOfTheWeb,
                         "Origin recorded", $"Windows recorded that this file came from the {ZoneName(mark)} zone.");
                 }
                 break;
 
             case MarkOfTheWebStatus.Absent:
-                Add(findings, "no-mark-of-the-web", FindingSeverity.Info, FindingArea.Origin,
+                Add(findings, "no-mark-of-the-web", FindingSeverity.Info, FindingArea.MarkOfTheWeb,
                     "No download origin recorded",
                     "The file has no Mark-of-the-Web. That does not mean it is trustworthy: many programs do not add " +
                     "one, it is lost when files are copied through some drives, archives and cloud folders, and it is " +
@@ -366,14 +366,14 @@ public static class FindingsBuilder
                 break;
 
             case MarkOfTheWebStatus.Unsupported:
-                Add(findings, "mark-of-the-web-unsupported", FindingSeverity.Info, FindingArea.Origin,
+                Add(findings, "mark-of-the-web-unsupported", FindingSeverity.Info, FindingArea.MarkOfTheWeb,
                     "Drive cannot record origin",
                     "This drive's file system cannot store a Mark-of-the-Web, so whether the file came from the internet " +
                     "cannot be known from the file.");
                 break;
 
             case MarkOfTheWebStatus.Unavailable:
-                Add(findings, "mark-of-the-web-unavailable", FindingSeverity.Caution, FindingArea.Origin,
+                Add(findings, "mark-of-the-web-unavailable", FindingSeverity.Notice, FindingArea.MarkOfTheWeb,
                     "Mark-of-the-Web could not be read", mark.Detail ?? "The Zone.Identifier stream could not be read.");
                 break;
         }
@@ -382,7 +382,7 @@ public static class FindingsBuilder
     public static string ZoneName(MarkOfTheWebResult mark) => mark.Zone switch
     {
         SecurityZone.LocalMachine => "Local computer",
-        SecurityZone.Intranet => "Local intranet",
+        SecurityZone.LocalIntranet => "Local intranet",
         SecurityZone.TrustedSites => "Trusted sites",
         SecurityZone.Internet => "Internet",
         SecurityZone.RestrictedSites => "Restricted sites",

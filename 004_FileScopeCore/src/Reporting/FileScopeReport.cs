@@ -78,7 +78,7 @@ public sealed record SignatureReport(
         ReportNames.Signature(signature.Status),
         signature.Source is { } source ? ReportNames.SignatureSource(source) : null,
         signature.Signer?.Publisher,
-        signature.Status == SignatureStatus.Verified && signature.Signer?.Publisher is not null,
+        signature.Status == SignatureStatus.Valid && signature.Signer?.Publisher is not null,
         signature.Signer is { } signer ? SignerReport.From(signer) : null,
         signature.TimestampUtc,
         signature.CatalogPath,

@@ -2,6 +2,7 @@
  * Turns core inspection results into records whose fields are display text.
  * MarkOfTheWebReport.From and FindingReport.From each copy their source object field by field,
  * passing enum-like values through ReportNames and leaving everything else unchanged.
+ * InspectionReport is the root of the JSON report and gathers every section through its From.
  */
 using System.Text.Encodings.Web;
 using System.Text.Json;
@@ -69,4 +70,46 @@ public sealed record FindingReport(
         ReportNames.Area(finding.Area),
         finding.Title,
         finding.Explanation);
+}
+
+/// <summary>The program that wrote a report.</summary>
+public sealed record ToolReport(string Name, string Version);
+
+/// <summary>
+/// The root of the JSON report (schema version <see cref="FileScopeContract.Version"/>): the run,
+/// then one section per layer and the findings.
+/// </summary>
+public sealed record InspectionReport(
+    int SchemaVersion,
+    ToolReport Tool,
+    string RequestedPath,
+    string Status,
+    string? StatusDetail,
+    DateTimeOffset StartedAt,
+    long DurationMilliseconds,
+    string Stability,
+    FileReport File,
+    TypeReport Type,
+    ExtensionReport Extension,
+    HashReport Hash,
+    SignatureReport Signature,
+    MarkOfTheWebReport MarkOfTheWeb,
+    IReadOnlyList<FindingReport> Findings)
+{
+    internal static InspectionReport From(FileInspectionResult result, string version) => new(
+        FileScopeContract.Version,
+        new ToolReport("filescope", version),
+        result.RequestedPath,
+        ReportNames.Status(result.Status),
+        result.StatusDetail,
+        result.StartedAtUtc,
+        (long)result.Duration.TotalMilliseconds,
+        ReportNames.Stability(result.Stability),
+        FileReport.From(result.Metadata),
+        TypeReport.From(result.Type),
+        ExtensionReport.From(result.Extension),
+        new HashReport(ReportNames.Hash(result.Hash.Status), result.Hash.Sha256, result.Hash.BytesHashed, result.Hash.Detail),
+        SignatureReport.From(result.Signature),
+        MarkOfTheWebReport.From(result.MarkOfTheWeb),
+        result.Findings.Select(FindingReport.From).ToArray());
 }

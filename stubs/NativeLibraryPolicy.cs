@@ -1,0 +1,12 @@
+/*
+ * Stand-in for 005's NativeLibraryPolicy on machines that are not Windows. There is no Windows
+ * library search order here, so there is nothing to restrict.
+ */
+namespace FileScope.Windows;
+
+/// <summary>Process-level hardening of dynamic-library resolution; nothing to do off Windows.</summary>
+public static class NativeLibraryPolicy
+{
+    /// <summary>Returns whether the policy was applied: never, off Windows.</summary>
+    public static bool RestrictToSystem32() => false;
+}

@@ -1,0 +1,15 @@
+/*
+ * Stand-in for 005's WindowsFileInspector on machines that are not Windows: Core's real
+ * FileInspector over the portable file source beside it.
+ */
+using FileScope.Contracts;
+using FileScope.Core.Inspection;
+
+namespace FileScope.Windows;
+
+/// <summary>Composition root: a <see cref="FileInspector"/> over <see cref="PortableFileSource"/>.</summary>
+public static class WindowsFileInspector
+{
+    public static IFileInspector Create(TimeProvider? timeProvider = null)
+        => new FileInspector(new PortableFileSource(), timeProvider);
+}

@@ -104,20 +104,20 @@ internal static class AuthenticodeVerifier
     /// </remarks>
     internal static SignatureResult Verify(SafeFileHandle file, string path, long length)
     {
-        // Checked before any native call, so a zero-length file gets NotApplicable without
+        // Checked before any native call, so a zero-length file gets Unsupported without
         // touching WinTrust or the catalog database, and with no Source, Signer or ErrorCode set.
         if (length == 0)
         {
             return new SignatureResult
             {
-                Status = SignatureStatus.NotApplicable,
+                Status = SignatureStatus.Unsupported,
                 Detail = "An empty file cannot carry a signature.",
             };
         }
 
         // The embedded attempt always runs first, and its raw result and last error decide the
         // route, not its classified status. For example, a tampered file returning
-        // TRUST_E_BAD_DIGEST gives a null absence and is returned as Damaged at once, never
+        // TRUST_E_BAD_DIGEST gives a null absence and is returned as Invalid at once, never
         // reaching the catalogs.
         var embedded = VerifyEmbedded(file, path);
         var embeddedAbsence = EmbeddedAbsence(embedded.Result, embedded.LastError);
@@ -148,8 +148,8 @@ internal static class AuthenticodeVerifier
             // Windows did not find as a signature: the block is damaged.
             return new SignatureResult
             {
-                Status = SignatureStatus.Damaged,
-                Problem = SignatureProblem.DamagedSignature,
+                Status = SignatureStatus.Invalid,
+                Problem = SignatureProblem.MalformedSignature,
                 ErrorCode = embedded.Result,
                 Detail = "The file declares an embedded signature block, but Windows could not read it as "
                        + "a valid signature, so the signature is damaged. " + DescribeResult(embedded.Result),
@@ -157,13 +157,13 @@ internal static class AuthenticodeVerifier
         }
 
         // A failed search outranks the absence answers below. The file might still be
-        // catalog-signed, so the answer is Unverified rather than NotSigned. The malformed-image
+        // catalog-signed, so the answer is Unverifiable rather than NotSigned. The malformed-image
         // path never sets catalogError, so it skips this branch.
         if (catalogError is not null)
         {
             return new SignatureResult
             {
-                Status = SignatureStatus.Unverified,
+                Status = SignatureStatus.Unverifiable,
                 Detail = (embeddedAbsence == true
                               ? "The file has no embedded signature, but "
                               : "The file cannot carry an embedded signature, and ")
@@ -176,7 +176,7 @@ internal static class AuthenticodeVerifier
             // Windows has no Authenticode handler for this format, and no catalog lists the file.
             return new SignatureResult
             {
-                Status = SignatureStatus.NotApplicable,
+                Status = SignatureStatus.Unsupported,
                 Detail = "Windows has no Authenticode handler for this file format, so it cannot carry an "
                        + "embedded signature, and no security catalog on this computer lists it.",
             };
@@ -210,7 +210,7 @@ internal static class AuthenticodeVerifier
     {
         // Worked cases: result 0x800B0100 with last error 0x800B0100 gives true, and the same
         // result with last error 0x800B0003 gives false. Result 0x800B0100 with last error 0 gives
-        // null, which leaves it to Classify, and Classify reports it as Unverified because it
+        // null, which leaves it to Classify, and Classify reports it as Unverifiable because it
         // names no case for that code.
         return result switch
         {
@@ -440,10 +440,10 @@ internal static class AuthenticodeVerifier
                 }
 
                 var attempt = VerifyCatalogMember(catalogAdmin, info.GetCatalogFilePath(), path, file, hash);
-                // The first Trusted catalog ends the search and wins over earlier failures, so a
-                // file listed in one failing and one valid catalog is reported Trusted. The cursor
+                // The first Valid catalog ends the search and wins over earlier failures, so a
+                // file listed in one failing and one valid catalog is reported Valid. The cursor
                 // is released here because this return skips the release after the loop.
-                if (attempt.Status == SignatureStatus.Trusted)
+                if (attempt.Status == SignatureStatus.Valid)
                 {
                     WinTrust.CryptCATAdminReleaseCatalogContext(catalogAdmin, cursor, 0);
                     error = null;
@@ -455,7 +455,7 @@ internal static class AuthenticodeVerifier
                 verdict ??= attempt;
             }
 
-            // Reached only after 16 listings without a Trusted answer, while the last cursor is
+            // Reached only after 16 listings without a Valid answer, while the last cursor is
             // still held.
             WinTrust.CryptCATAdminReleaseCatalogContext(catalogAdmin, cursor, 0);
 
@@ -562,20 +562,20 @@ internal static class AuthenticodeVerifier
 
             catalogInfoPointer = Marshal.AllocHGlobal(Marshal.SizeOf<WinTrustCatalogInfo>());
             Marshal.StructureToPtr(catalogInfo, catalogInfoPointer, false);
-            // Run fills Source and CatalogPath for catalog answers, so a non-Unverified member
+            // Run fills Source and CatalogPath for catalog answers, so a non-Unverifiable member
             // result already names the catalog file.
             var attempt = Run(
                 WinTrust.WinTrustCatalogChoice, catalogInfoPointer, SignatureSource.Catalog, catalogPath);
 
             // Reuses the embedded-absence test on the catalog attempt. A no-signature or
             // unknown-format result here concerns the catalog's own signature, so it becomes
-            // Unverified with the catalog named instead of Run's classification.
+            // Unverifiable with the catalog named instead of Run's classification.
             if (EmbeddedAbsence(attempt.Result, attempt.LastError) is not null)
             {
                 // The catalog lists the file, but no signature could be processed from it.
                 return new SignatureResult
                 {
-                    Status = SignatureStatus.Unverified,
+                    Status = SignatureStatus.Unverifiable,
                     Source = SignatureSource.Catalog,
                     CatalogPath = catalogPath,
                     ErrorCode = attempt.Result,
@@ -643,17 +643,17 @@ internal static class AuthenticodeVerifier
             var (signer, timestamp) = ReadSigner(data.StateData);
             var (status, problem) = Classify(result);
 
-            // Source is set only for Trusted, Damaged and Untrusted, the statuses where a
+            // Source is set only for Valid, Invalid and Untrusted, the statuses where a
             // signature was processed. Signer and timestamp are dropped when the file was
-            // Unreadable, and a zero result carries neither ErrorCode nor Detail.
+            // Inaccessible, and a zero result carries neither ErrorCode nor Detail.
             return new Attempt(result, lastError, new SignatureResult
             {
                 Status = status,
-                Source = status is SignatureStatus.Trusted or SignatureStatus.Damaged or SignatureStatus.Untrusted
+                Source = status is SignatureStatus.Valid or SignatureStatus.Invalid or SignatureStatus.Untrusted
                              ? source
                              : null,
-                Signer = status == SignatureStatus.Unreadable ? null : signer,
-                TimestampUtc = status == SignatureStatus.Unreadable ? null : timestamp,
+                Signer = status == SignatureStatus.Inaccessible ? null : signer,
+                TimestampUtc = status == SignatureStatus.Inaccessible ? null : timestamp,
                 CatalogPath = source == SignatureSource.Catalog ? catalogPath : null,
                 Problem = problem,
                 ErrorCode = result == 0 ? null : result,
@@ -687,14 +687,14 @@ internal static class AuthenticodeVerifier
         // Damage first.
         switch (result)
         {
-            // Zero is the only result reported as Trusted.
+            // Zero is the only result reported as Valid.
             case 0:
-                return (SignatureStatus.Trusted, null);
+                return (SignatureStatus.Valid, null);
 
             // A digest mismatch is the only result read as a broken signature; the codes below
             // mark the signature data itself as damaged.
             case TrustEBadDigest:
-                return (SignatureStatus.Damaged, SignatureProblem.BrokenSignature);
+                return (SignatureStatus.Invalid, SignatureProblem.ContentModified);
 
             case NteBadSignature:
             case CryptEHashValue:
@@ -703,17 +703,17 @@ internal static class AuthenticodeVerifier
             case TrustENoSignerCertificate:
             case TrustECounterSigner:
             case TrustECertificateSignature:
-                return (SignatureStatus.Damaged, SignatureProblem.DamagedSignature);
+                return (SignatureStatus.Invalid, SignatureProblem.MalformedSignature);
         }
 
         // Any ASN.1 encoding error (0x80093000-0x80093FFF) means the signature is malformed.
         if (unchecked((uint)result) >= 0x80093000u && unchecked((uint)result) <= 0x80093FFFu)
         {
-            return (SignatureStatus.Damaged, SignatureProblem.DamagedSignature);
+            return (SignatureStatus.Invalid, SignatureProblem.MalformedSignature);
         }
 
         // Anything not matched below, such as TRUST_E_NOSIGNATURE or TRUST_E_FAIL, falls through
-        // to Unverified with no problem.
+        // to Unverifiable with no problem.
         switch (result)
         {
             // The file could not be read: nothing about its signature was learned.
@@ -726,19 +726,19 @@ internal static class AuthenticodeVerifier
             case unchecked((int)0x80070021): // ERROR_LOCK_VIOLATION
             case unchecked((int)0x800703EE): // ERROR_FILE_INVALID
             case CryptEFileError:
-                // Unreadable carries no problem, and Run also drops any signer or timestamp read
+                // Inaccessible carries no problem, and Run also drops any signer or timestamp read
                 // for it.
-                return (SignatureStatus.Unreadable, null);
+                return (SignatureStatus.Inaccessible, null);
 
             case CryptERevoked:
             case CertERevoked:
                 return (SignatureStatus.Untrusted, SignatureProblem.Revoked);
 
             case CryptESecuritySettings:
-                return (SignatureStatus.Untrusted, SignatureProblem.BlockedByPolicy);
+                return (SignatureStatus.Untrusted, SignatureProblem.DisallowedByPolicy);
 
             case TrustETimeStamp:
-                return (SignatureStatus.Untrusted, SignatureProblem.InvalidTimestamp);
+                return (SignatureStatus.Untrusted, SignatureProblem.Other);
 
             case TrustEBasicConstraints:
             case TrustEFinancialCriteria:
@@ -746,7 +746,7 @@ internal static class AuthenticodeVerifier
             case CertECritical:
             case CertEPurpose:
             case CertEWrongUsage:
-                return (SignatureStatus.Untrusted, SignatureProblem.InvalidUsage);
+                return (SignatureStatus.Untrusted, SignatureProblem.NotValidForCodeSigning);
 
             case CertEUntrustedRoot:
             case CertEUntrustedTestRoot:
@@ -754,10 +754,10 @@ internal static class AuthenticodeVerifier
                 return (SignatureStatus.Untrusted, SignatureProblem.UntrustedRoot);
 
             case CertEChaining:
-                return (SignatureStatus.Untrusted, SignatureProblem.ChainNotBuilt);
+                return (SignatureStatus.Untrusted, SignatureProblem.IncompleteChain);
 
             case TrustEExplicitDistrust:
-                return (SignatureStatus.Untrusted, SignatureProblem.Distrusted);
+                return (SignatureStatus.Untrusted, SignatureProblem.ExplicitlyDistrusted);
 
             case CertEExpired:
             case CertEValidityPeriodNesting:
@@ -765,7 +765,7 @@ internal static class AuthenticodeVerifier
                 return (SignatureStatus.Untrusted, SignatureProblem.Expired);
         }
 
-        return (SignatureStatus.Unverified, null);
+        return (SignatureStatus.Unverifiable, null);
     }
 
     /// <summary>

@@ -122,7 +122,7 @@ internal static class MarkOfTheWebReader
                     // not before reporting that the stream is absent.
                     if (!extendedPath || StillTheSameFile(filePath, identity))
                     {
-                        return new MarkOfTheWebResult { Status = MarkOfTheWebStatus.NotPresent };
+                        return new MarkOfTheWebResult { Status = MarkOfTheWebStatus.Absent };
                     }
 
                     return NotTheSameFile();
@@ -134,7 +134,7 @@ internal static class MarkOfTheWebReader
                 case StatusDeletePending:
                     return new MarkOfTheWebResult
                     {
-                        Status = MarkOfTheWebStatus.ReadFailed,
+                        Status = MarkOfTheWebStatus.Unavailable,
                         Detail = "The file was deleted while it was inspected, so its Mark-of-the-Web could not be read.",
                     };
 
@@ -179,12 +179,12 @@ internal static class MarkOfTheWebReader
         {
             ErrorFileNotFound or ErrorPathNotFound => !StillTheSameFile(filePath, identity)
                 ? NotTheSameFile()
-                : new MarkOfTheWebResult { Status = MarkOfTheWebStatus.NotPresent },
+                : new MarkOfTheWebResult { Status = MarkOfTheWebStatus.Absent },
             ErrorAccessDenied => Denied(),
             ErrorInvalidName => Unsupported(fileSystem),
             _ => new MarkOfTheWebResult
             {
-                Status = MarkOfTheWebStatus.ReadFailed,
+                Status = MarkOfTheWebStatus.Unavailable,
                 Detail = "The Zone.Identifier stream could not be read: " + Marshal.GetPInvokeErrorMessage(error),
             },
         };
@@ -249,7 +249,7 @@ internal static class MarkOfTheWebReader
         {
             return new MarkOfTheWebResult
             {
-                Status = MarkOfTheWebStatus.ReadFailed,
+                Status = MarkOfTheWebStatus.Unavailable,
                 Detail = "The Zone.Identifier stream could not be read: " + exception.Message,
             };
         }
@@ -263,19 +263,19 @@ internal static class MarkOfTheWebReader
 
     private static MarkOfTheWebResult Denied() => new()
     {
-        Status = MarkOfTheWebStatus.ReadFailed,
+        Status = MarkOfTheWebStatus.Unavailable,
         Detail = "Windows denied access to the file's Zone.Identifier stream.",
     };
 
     private static MarkOfTheWebResult NotConfirmed() => new()
     {
-        Status = MarkOfTheWebStatus.ReadFailed,
+        Status = MarkOfTheWebStatus.Unavailable,
         Detail = "The share could not confirm that the Zone.Identifier stream belongs to the inspected file, so its Mark-of-the-Web is not reported.",
     };
 
     private static MarkOfTheWebResult NotTheSameFile() => new()
     {
-        Status = MarkOfTheWebStatus.ReadFailed,
+        Status = MarkOfTheWebStatus.Unavailable,
         Detail = "The file was renamed or replaced while it was inspected, so its Mark-of-the-Web could not be read reliably.",
     };
 

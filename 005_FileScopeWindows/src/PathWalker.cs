@@ -90,7 +90,7 @@ internal static class PathWalker
         }
 
         // Reached only by a path that loops or that leads through more links than will be followed.
-        return PathWalker.Fail(entry, InspectionStatus.FileSystemDenied,
+        return PathWalker.Fail(entry, InspectionStatus.Failed,
             "The path leads through too many links, so FileScope did not follow them.", atEntry: false);
     }
 
@@ -214,7 +214,7 @@ internal static class PathWalker
                         if (!(HandleInformation.AttributeTag(opened) is { } tag)
                             || !(HandleInformation.Basic(opened) is { } basic))
                         {
-                            return Done(Fail(InspectionStatus.FileSystemDenied,
+                            return Done(Fail(InspectionStatus.Failed,
                                 "Windows could not report whether a part of the path is a link, so FileScope did not open it.",
                                 record));
                         }
@@ -253,7 +253,7 @@ internal static class PathWalker
                             // For example, in "C:\\a.txt\\b" the component a.txt is opened as a
                             // non-final part, lacks the directory attribute, and so the walk
                             // reports the path as missing.
-                            return Done(Fail(InspectionStatus.Missing,
+                            return Done(Fail(InspectionStatus.NotFound,
                                 "No file exists at this path (a part of it is a file, not a folder).",
                                 atEntry: false));
                         }
@@ -268,7 +268,7 @@ internal static class PathWalker
                             // for the entry, not by naming the path again.
                             if (!allowCloudDownload && WindowsFileSource.IsOnlineOnly(handleAttributes))
                             {
-                                return Done(Fail(InspectionStatus.CloudOnly,
+                                return Done(Fail(InspectionStatus.OnlineOnly,
                                     record
                                         ? "The file is an online-only cloud file; its content is not stored on this computer."
                                         : "The path is a link to an online-only cloud file; its content is not stored on this computer.",
@@ -298,7 +298,7 @@ internal static class PathWalker
                                 // An invalid reopened handle is disposed here, while the original
                                 // handle is still disposed by the finally through owned.
                                 kept.Dispose();
-                                return Done(Fail(InspectionStatus.FileSystemDenied,
+                                return Done(Fail(InspectionStatus.Failed,
                                     "A folder on the path could not be opened.", atEntry: false));
                             }
                         }
@@ -321,7 +321,7 @@ internal static class PathWalker
                 }
 
                 // Reached only through an empty component, which the path is never given.
-                return Done(Fail(InspectionStatus.FileSystemDenied, "The path could not be walked."));
+                return Done(Fail(InspectionStatus.Failed, "The path could not be walked."));
             }
             finally
             {
@@ -344,7 +344,7 @@ internal static class PathWalker
             {
                 // Done's null return is unused here; each refusal records Result and then returns
                 // null itself, which tells Open the walk is over.
-                Done(Fail(InspectionStatus.FileSystemDenied,
+                Done(Fail(InspectionStatus.Failed,
                     "The path goes through a link stored on a network share. Where it leads is decided by the server, so FileScope did not follow it.",
                     atEntry));
                 return null;
@@ -352,7 +352,7 @@ internal static class PathWalker
 
             if (link is not { } target)
             {
-                Done(Fail(InspectionStatus.FileSystemDenied,
+                Done(Fail(InspectionStatus.Failed,
                     "The path is a link whose destination could not be determined safely, so it was not followed.",
                     atEntry));
                 return null;
@@ -367,7 +367,7 @@ internal static class PathWalker
 
             if (!aimsAtFileSystem)
             {
-                Done(Fail(InspectionStatus.FileSystemDenied,
+                Done(Fail(InspectionStatus.Failed,
                     "The path goes through a kind of link FileScope cannot check, so it was not followed.",
                     atEntry));
                 return null;
@@ -377,7 +377,7 @@ internal static class PathWalker
             // can only be followed when that folder has a file system root.
             if (target.Relative && !WindowsFileSource.HasFileSystemRoot(linkPath))
             {
-                Done(Fail(InspectionStatus.FileSystemDenied,
+                Done(Fail(InspectionStatus.Failed,
                     "The path is a link whose destination could not be determined safely, so it was not followed.",
                     atEntry));
                 return null;
@@ -397,7 +397,7 @@ internal static class PathWalker
             // target that names one is refused rather than read as if it were the file.
             if (WindowsFileSource.NamesAlternateStream(resolved))
             {
-                Done(Fail(InspectionStatus.UnsupportedPath,
+                Done(Fail(InspectionStatus.InvalidPath,
                     "The path is a link to an alternate data stream of a file. FileScope inspects files, not their streams.",
                     atEntry));
                 return null;
@@ -463,12 +463,12 @@ internal static class PathWalker
                 || ((FileAttributes)tag.FileAttributes).HasFlag(FileAttributes.ReparsePoint))
             {
                 file.Dispose();
-                return Fail(InspectionStatus.FileSystemDenied, ChangedDetail, atEntry);
+                return Fail(InspectionStatus.Failed, ChangedDetail, atEntry);
             }
 
             // exclude is true when the first, write-excluding open succeeded and false when only
             // the ShareAll retry did.
-            return new Walk(file, exclude, RequestedEntry, InspectionStatus.Readable, null, false);
+            return new Walk(file, exclude, RequestedEntry, InspectionStatus.Completed, null, false);
         }
 
         // Reading content needs a handle that can read data, so the file is opened again from
@@ -500,7 +500,7 @@ internal static class PathWalker
                 return FromNtStatus(status, isFolder: false, atEntry);
             }
 
-            return new Walk(content, exclude, RequestedEntry, InspectionStatus.Readable, null, false);
+            return new Walk(content, exclude, RequestedEntry, InspectionStatus.Completed, null, false);
         }
 
         private Walk FromNtStatus(int status, bool isFolder, bool atEntry)
@@ -509,7 +509,7 @@ internal static class PathWalker
             // error.
             if (status == StatusDeletePending || status == StatusFileDeleted)
             {
-                return Fail(InspectionStatus.Missing, "The file is being deleted.", atEntry);
+                return Fail(InspectionStatus.NotFound, "The file is being deleted.", atEntry);
             }
 
             // Every other status is converted to a Win32 error so that a failure from NtOpenFile
@@ -524,7 +524,7 @@ internal static class PathWalker
 
             // For example, access denied on a folder before the entry gives AccessDenied with
             // "Windows denied access to a folder on the path". Network-path errors count as
-            // missing, and any unlisted error becomes FileSystemDenied carrying the system's own
+            // missing, and any unlisted error becomes Failed carrying the system's own
             // message.
             return error switch
             {
@@ -532,7 +532,7 @@ internal static class PathWalker
                     or ErrorPathNotFound
                     or ErrorBadNetPath
                     or ErrorBadNetName =>
-                    Fail(InspectionStatus.Missing,
+                    Fail(InspectionStatus.NotFound,
                         isFolder ? "No file exists at this path (its folder does not exist)." : "No file exists at this path.",
                         atEntry),
 
@@ -544,13 +544,13 @@ internal static class PathWalker
                         atEntry),
 
                 ErrorSharingViolation or ErrorLockViolation =>
-                    Fail(InspectionStatus.Locked, "Another program has the file open exclusively, so it cannot be read.", atEntry),
+                    Fail(InspectionStatus.InUse, "Another program has the file open exclusively, so it cannot be read.", atEntry),
 
                 ErrorInvalidName or ErrorFileNameTooLong =>
-                    Fail(InspectionStatus.UnsupportedPath,
+                    Fail(InspectionStatus.InvalidPath,
                         $"The path cannot be used: {Marshal.GetPInvokeErrorMessage(error)}", atEntry),
 
-                _ => Fail(InspectionStatus.FileSystemDenied,
+                _ => Fail(InspectionStatus.Failed,
                     $"The {what} could not be opened: {Marshal.GetPInvokeErrorMessage(error)}", atEntry)
             };
         }
@@ -568,7 +568,7 @@ internal static class PathWalker
         string? LinkTarget);
 
     /// <summary>
-    /// Handle is non-null only when Status is Readable. FailedAtRequestedEntry is true only when
+    /// Handle is non-null only when Status is Completed. FailedAtRequestedEntry is true only when
     /// the failure came while opening the component being recorded as the entry.
     /// </summary>
     internal sealed record Walk(

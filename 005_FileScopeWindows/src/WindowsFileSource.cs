@@ -76,11 +76,11 @@ public sealed class WindowsFileSource : IFileSource
         };
 
         // These three string checks run before anything is opened and in this order: a non-file
-        // namespace is Unavailable, a colon after the root is InvalidPath, and a bare root or
-        // trailing separator is Unavailable.
+        // namespace is NotAFile, a colon after the root is InvalidPath, and a bare root or
+        // trailing separator is NotAFile.
         if (!HasFileSystemRoot(extendedPath))
         {
-            return FileOpenOutcome.Failed(InspectionStatus.Unavailable,
+            return FileOpenOutcome.Failed(InspectionStatus.NotAFile,
                 "The path names a device, pipe or other system object, not a file on a drive or network share.",
                 identity);
         }
@@ -95,7 +95,7 @@ public sealed class WindowsFileSource : IFileSource
         if (!NamesAFile(extendedPath))
         {
             // Drive and share roots have no file name behind them.
-            return FileOpenOutcome.Failed(InspectionStatus.Unavailable,
+            return FileOpenOutcome.Failed(InspectionStatus.NotAFile,
                 "The path names a drive, share or device, not a file.", identity);
         }
 
@@ -116,7 +116,7 @@ public sealed class WindowsFileSource : IFileSource
         {
             // An online-only entry that was not opened is still reported with what the walk learnt about
             // it: its size, times and attributes.
-            var reported = route.Status is InspectionStatus.CloudOnly
+            var reported = route.Status is InspectionStatus.OnlineOnly
                 && route.FailedAtRequestedEntry
                 && route.RequestedEntry is { } failedEntry
                     ? WithEntryInformation(identity, failedEntry)
@@ -158,7 +158,7 @@ public sealed class WindowsFileSource : IFileSource
     /// <summary>
     /// Reads the metadata of an already-open handle and hands the held file to Core. A missing timestamp or
     /// size stays absent; a device, a pipe or a folder is refused, and so is an online-only cloud file unless
-    /// <paramref name="allowCloudDownload"/> is set (<see cref="InspectionStatus.CloudOnly"/>).
+    /// <paramref name="allowCloudDownload"/> is set (<see cref="InspectionStatus.OnlineOnly"/>).
     /// </summary>
     FileOpenOutcome Describe(SafeFileHandle handle, string exactPath, bool writersExcluded,
         bool allowCloudDownload, FileMetadata metadata)
@@ -168,7 +168,7 @@ public sealed class WindowsFileSource : IFileSource
         // gathered so far.
         if (!HandleInformation.IsDisk(handle))
         {
-            return FileOpenOutcome.Failed(InspectionStatus.Unavailable,
+            return FileOpenOutcome.Failed(InspectionStatus.NotAFile,
                 "The path names a device or pipe, not a file.", metadata);
         }
 
@@ -179,7 +179,7 @@ public sealed class WindowsFileSource : IFileSource
         // attributes simply stay null below.
         if (basic is null && !allowCloudDownload)
         {
-            return FileOpenOutcome.Failed(InspectionStatus.Unavailable,
+            return FileOpenOutcome.Failed(InspectionStatus.Failed,
                 $"Windows could not report the file's attributes, so FileScope cannot tell whether reading it "
                 + $"would download it from the cloud.",
                 metadata);
@@ -191,7 +191,7 @@ public sealed class WindowsFileSource : IFileSource
         // cannot be read at all, size and link count stay absent.
         if (standard is { Directory: not 0 })
         {
-            return FileOpenOutcome.Failed(InspectionStatus.Unavailable, "The path names a folder, not a file.", metadata);
+            return FileOpenOutcome.Failed(InspectionStatus.NotAFile, "The path names a folder, not a file.", metadata);
         }
 
         // Volume supplies the file system name for the metadata and whether named streams are
@@ -213,7 +213,7 @@ public sealed class WindowsFileSource : IFileSource
         // reported with its size, times and attributes.
         if (!allowCloudDownload && metadata.Attributes is { } attributes && IsOnlineOnly(attributes))
         {
-            return FileOpenOutcome.Failed(InspectionStatus.CloudOnly,
+            return FileOpenOutcome.Failed(InspectionStatus.OnlineOnly,
                 "The file is an online-only cloud file; its content is not stored on this computer.",
                 metadata);
         }
@@ -531,7 +531,7 @@ internal sealed class WindowsInspectableFile : IInspectableFile, IDisposable
     /// </summary>
     internal static SignatureResult NameNotHeld(int error) => new()
     {
-        Status = SignatureStatus.VerificationFailed,
+        Status = SignatureStatus.Inaccessible,
         Detail = error is 2 or 3
             ? "The file was renamed or deleted while it was inspected, so its signature could not be checked reliably."
             : error is 32 or 33
@@ -544,7 +544,7 @@ internal sealed class WindowsInspectableFile : IInspectableFile, IDisposable
     // The file under one name is not the file that was opened (signatures.md).
     internal static SignatureResult NameLeadsElsewhere() => new()
     {
-        Status = SignatureStatus.VerificationFailed,
+        Status = SignatureStatus.Inaccessible,
         Detail = "The file was renamed, deleted or replaced while it was inspected: its name now leads to a "
             + "different file, so its signature could not be checked reliably.",
     };

@@ -30,7 +30,7 @@ public sealed record FieldViewModel(string Label, string Value)
     public bool IsText => Kind == FieldKind.Text;
 
     /// <summary>True when the raw value must not be reformatted.</summary>
-    public bool IsMonospaced => Kind is FieldKind.Path or FieldKind.Hash or FieldKind.Mixed or FieldKind.Time;
+    public bool IsMonospaced => Kind is FieldKind.Mono or FieldKind.Hash or FieldKind.Path or FieldKind.Url or FieldKind.Block;
 
     /// <summary>True when the value is a SHA-256 digest.</summary>
     public bool IsHash => Kind == FieldKind.Hash;

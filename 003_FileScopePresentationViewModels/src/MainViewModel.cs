@@ -17,7 +17,8 @@ using System.Threading.Tasks;
 using FileScope.Contracts;
 using FileScope.Presentation.Formatting;
 using FileScope.Presentation.Input;
-using FileScope.Presentation.Mvvm;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using FileScope.Presentation.Services;
 
 namespace FileScope.Presentation.ViewModels;
@@ -82,7 +83,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 
     /// <summary>
     /// Set only when a run completes as the current run: the inspector's resolved full path, or
-    /// null after a cancelled result. It feeds Browse's start folder and the again and download
+    /// null when it resolved none. It feeds Browse's start folder and the again and download
     /// commands.
     /// </summary>
     private string? _lastPath;
@@ -396,12 +397,20 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         }
 
         // The count and the revealed file name of usable[0] go into the text. A single usable item
-        // sets the notice to null.
-        Notice = usable.Count > 1
+        // sets the notice to null. It is set after the run starts, whose reset clears the notice;
+        // a drop while another run is in flight keeps that run's "already inspecting" notice.
+        var notice = usable.Count > 1
             ? string.Create(CultureInfo.CurrentCulture,
                 $"{usable.Count} items were dropped. FileScope inspects one file at a time, so it is showing the first: {DisplayText.Reveal(Path.GetFileName(usable[0]), 4096, false)}.")
             : null;
-        return InspectTextAsync(usable[0], exact: true);
+        var busy = IsInspecting;
+        var inspection = InspectTextAsync(usable[0], exact: true);
+        if (!busy)
+        {
+            Notice = notice;
+        }
+
+        return inspection;
     }
 
     /// <summary>Inspects text as typed into the path box.</summary>
@@ -474,7 +483,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         // setter enables Stop and disables Inspect.
         State = ViewState.Inspecting;
 
-        var request = new FileInspectionRequest(path, allowCloudDownload);
+        var request = new FileInspectionRequest(path) { AllowCloudDownload = allowCloudDownload };
         FileInspectionResult result;
         try
         {
@@ -521,11 +530,8 @@ public sealed class MainViewModel : ObservableObject, IDisposable
             return;
         }
 
-        // Only now is there a result to point a copy button or "inspect again"
-        // at. A run can still come back cancelled: Stop can land between the
-        // inspector returning and its completion being awaited, and a cancelled
-        // run is stopped whatever was read.
-        _lastPath = result.Status == InspectionStatus.CancelledByUser ? null : result.Target.FullPath;
+        // Only now is there a result to point a copy button or "inspect again" at.
+        _lastPath = result.Metadata.FullPath;
         _lastAllowedDownload = allowCloudDownload;
         ShowResult(result);
     }
@@ -546,7 +552,15 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         // leave this stopped panel in place.
         _run = null;
         run.Detach();
+        ShowStopped();
+    }
 
+    /// <summary>
+    ///     Shows the stopped panel: for Stop, and for a current run that ends on
+    ///     its own token's cancellation.
+    /// </summary>
+    private void ShowStopped()
+    {
         // Rows are changed in place, and Done rows are kept. Example: stopped during hashing, rows
         // 0 and 1 stay Done, row 2 becomes Stopped, and rows 3 and 4 become Stopped with the text
         // Not reached.
@@ -582,7 +596,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     internal static int StepIndexOf(InspectionStage stage) => stage switch
     {
         InspectionStage.Opening or InspectionStage.ReadingMetadata => 0, // File
-        InspectionStage.DetectingContent => 1,                           // Content
+        InspectionStage.IdentifyingType => 1,                            // Content
         InspectionStage.Hashing => 2,                                    // Fingerprint
         InspectionStage.VerifyingSignature => 3,                         // Signature
         InspectionStage.ReadingMarkOfTheWeb => 4,                        // Origin
@@ -635,7 +649,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         {
             InspectionStage.Opening => "Opening " + name + "…",
             InspectionStage.ReadingMetadata => "Reading size, dates and attributes…",
-            InspectionStage.DetectingContent => "Identifying the content from its first bytes…",
+            InspectionStage.IdentifyingType => "Identifying the content from its first bytes…",
             InspectionStage.Hashing when report.TotalBytes is { } total && report.Fraction is { } fraction
                 => string.Create(format.Culture,
                     $"Calculating SHA-256 · {format.ShortSize(report.BytesProcessed)} of {format.ShortSize(total)} ({fraction:P0})"),
@@ -668,11 +682,11 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         IsProgressIndeterminate = false;
         ProgressValue = 0;
 
-        if (result.Status is InspectionStatus.Succeeded or InspectionStatus.IntegrityMismatch)
+        if (result.Status is InspectionStatus.Completed or InspectionStatus.OnlineOnly)
         {
-            // A run that read the whole file is a report, even when that report is
-            // an integrity warning: the bytes were read, and warning about them is
-            // the most serious verdict there is, never a reason to withhold it.
+            // A run that read the file is a report, and so is an online-only file:
+            // its report shows what Windows records about it and offers to
+            // download and inspect it.
             var report = ReportViewModel.Create(result, ValueFormat.Current(_time));
             // Report is set before State, so the commands re-queried by the State change already
             // see it. Steps is swapped for the report's own rows, replacing the live progress
@@ -684,7 +698,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
             return;
         }
 
-        // Every other status, cancellation included, becomes a failure panel.
+        // Every other status becomes a failure panel.
         ShowFailure(FailureViewModel.FromResult(result, ValueFormat.Current(_time)));
     }
 

@@ -65,7 +65,7 @@ public sealed class ReportViewModel
         NameHasHiddenCharacters = DisplayText.ContainsHidden(metadata.Name);
 
         Headline = HeadlineOf(result);
-        // The detail line comes only from a type match; Unknown, Empty or NotDownloaded results
+        // The detail line comes only from a type match; Unrecognized, Empty or Unavailable results
         // have no match, so HeadlineDetail stays null and HasHeadlineDetail is false.
         string? description = result.Type.Match?.Details;
         HeadlineDetail = description is null
@@ -149,7 +149,7 @@ public sealed class ReportViewModel
 
     /// <summary>The whole-file SHA-256, or null when it was not calculated, or was withheld as not reliable.</summary>
     public string? Sha256
-        => Result.Hash.Status == HashStatus.Calculated ? Result.Hash.Sha256 : null;
+        => Result.Hash.Status == HashStatus.Computed ? Result.Hash.Sha256 : null;
 
     /// <summary>Whether a SHA-256 is available.</summary>
     public bool HasSha256
@@ -177,7 +177,7 @@ public sealed class ReportViewModel
 
     /// <summary>True for an online-only cloud file: only what Windows records about it is shown.</summary>
     public bool IsOnlineOnly
-        => Result.Status == InspectionStatus.NotDownloaded;
+        => Result.Status == InspectionStatus.OnlineOnly;
 
     /// <summary>
     /// The whole verdict, as one sentence: what accessibility technologies
@@ -247,10 +247,10 @@ public sealed class ReportViewModel
             FileTypeStatus.Ambiguous when type.Match is { } match && type.Alternatives.Count > 0
                 => Reveal(match.Type.Name) + ", or possibly " + Reveal(type.Alternatives[0].Type.Name),
             FileTypeStatus.Ambiguous when type.Match is { } match => Reveal(match.Type.Name),
-            FileTypeStatus.Unknown => "Unrecognised content",
+            FileTypeStatus.Unrecognized => "Unrecognised content",
             FileTypeStatus.Empty => "Empty file",
-            FileTypeStatus.NotDownloaded
-                => result.Status == InspectionStatus.NotDownloaded
+            FileTypeStatus.Unavailable
+                => result.Status == InspectionStatus.OnlineOnly
                     ? "Content not downloaded"
                     : "Content not read",
             _ => "Type not determined",
@@ -258,13 +258,13 @@ public sealed class ReportViewModel
     }
 
     /// <summary>
-    /// Returns null unless the extension check says Mismatched, so HasMismatch follows that status
+    /// Returns null unless the extension check says Mismatch, so HasMismatch follows that status
     /// exactly.
     /// </summary>
     private static string? MismatchOf(FileInspectionResult result)
     {
-        // Matched, NoExtension and NotCompared all count as "no mismatch" here.
-        if (result.Extension.Status != ExtensionCheckStatus.Mismatched)
+        // Consistent, NoExtension and NotAssessed all count as "no mismatch" here.
+        if (result.Extension.Status != ExtensionCheckStatus.Mismatch)
         {
             return null;
         }
@@ -290,14 +290,14 @@ public sealed class ReportViewModel
     {
         // Tested first: for an online-only file nothing was read, so a change-while-reading banner
         // could not apply and is never shown.
-        if (result.Status == InspectionStatus.NotDownloaded)
+        if (result.Status == InspectionStatus.OnlineOnly)
         {
             tone = Tone.Info;
             return "This is an online-only cloud file. FileScope did not download it, so only what Windows records about the file is shown. You can let the cloud provider download it and inspect it again.";
         }
 
-        // Only the Changed stability gets a banner; Locked and Shared are explained inside the
-        // File step instead.
+        // Only the Changed stability gets a banner; Stable and NoChangeDetected are explained
+        // inside the File step instead.
         if (result.Stability == ContentStability.Changed)
         {
             tone = Tone.Warning;
@@ -330,7 +330,7 @@ public sealed class ReportViewModel
             case FileTypeStatus.Ambiguous when type.Match is { } match:
                 parts.Add("The content fits more than one format; the most likely is " + Article(Reveal(match.Type.Name)) + ".");
                 break;
-            case FileTypeStatus.Unknown:
+            case FileTypeStatus.Unrecognized:
                 parts.Add("FileScope could not match the content to a format it knows. That is common and says nothing about whether the file is safe.");
                 break;
             case FileTypeStatus.Empty:
@@ -338,8 +338,8 @@ public sealed class ReportViewModel
                 break;
             // The same type status has two wordings, chosen by whether the whole inspection was
             // online-only or the read failed for another reason.
-            case FileTypeStatus.NotDownloaded:
-                parts.Add(result.Status == InspectionStatus.NotDownloaded
+            case FileTypeStatus.Unavailable:
+                parts.Add(result.Status == InspectionStatus.OnlineOnly
                     ? "The content was not read, because the file is only stored online."
                     : "The content could not be read, so its type is unknown.");
                 break;
@@ -348,14 +348,14 @@ public sealed class ReportViewModel
                 break;
         }
 
-        // NotCompared and any unknown status add no sentence; "Its name fits that" relies on the
+        // NotAssessed and any unknown status add no sentence; "Its name fits that" relies on the
         // type sentence before it having named a type.
         switch (result.Extension.Status)
         {
-            case ExtensionCheckStatus.Matched:
+            case ExtensionCheckStatus.Consistent:
                 parts.Add("Its name fits that.");
                 break;
-            case ExtensionCheckStatus.Mismatched:
+            case ExtensionCheckStatus.Mismatch:
                 // Uses the same fallback order as MismatchOf, but ends in "an extension" because
                 // the words follow "ends in" in a longer sentence.
                 parts.Add("Its name ends in " + Reveal(result.Extension.Extension ?? result.Metadata.Extension ?? "an extension") + ", which this kind of content does not normally use. Windows chooses how to open a file by its name, so opening it may not do what the name suggests.");
@@ -376,19 +376,19 @@ public sealed class ReportViewModel
                     ? "It carries a valid signature, verified offline, but the certificate names no publisher."
                     : "It is signed by " + Reveal(publisher) + ", and Windows verified the signature offline.");
                 break;
-            case SignatureStatus.Unsigned:
+            case SignatureStatus.NotSigned:
                 parts.Add("It is not signed, so FileScope cannot say who made it.");
                 break;
             case SignatureStatus.Invalid:
                 parts.Add("It carries a signature that does not verify, so the name in it is not confirmed.");
                 break;
-            case SignatureStatus.UntrustedChain:
+            case SignatureStatus.Untrusted:
                 parts.Add("Its signature matches the file, but this computer does not trust the certificate behind it.");
                 break;
-            // NotChecked and NotApplicable add nothing because the Signature step already explains
+            // NotChecked and Unsupported add nothing because the Signature step already explains
             // them.
             case SignatureStatus.NotChecked:
-            case SignatureStatus.NotApplicable:
+            case SignatureStatus.Unsupported:
                 // Reported as a step, not repeated here.
                 break;
             default:
@@ -396,8 +396,8 @@ public sealed class ReportViewModel
                 break;
         }
 
-        // Only Present, Absent and Unsupported say anything; Failed and NotChecked are left to the
-        // Origin step.
+        // Only Present, Absent and Unsupported say anything; Unavailable and NotChecked are left to
+        // the Origin step.
         MarkOfTheWebResult mark = result.MarkOfTheWeb;
         if (mark.Status == MarkOfTheWebStatus.Present)
         {
@@ -438,10 +438,10 @@ public sealed class ReportViewModel
         [
             result.Extension.Status switch
             {
-                ExtensionCheckStatus.Matched => new StampViewModel("Name", "Matches the content", Tone.Success),
-                ExtensionCheckStatus.Mismatched => new StampViewModel("Name", "Does not match the content", Tone.Warning),
+                ExtensionCheckStatus.Consistent => new StampViewModel("Name", "Matches the content", Tone.Success),
+                ExtensionCheckStatus.Mismatch => new StampViewModel("Name", "Does not match the content", Tone.Warning),
                 ExtensionCheckStatus.NoExtension => new StampViewModel("Name", "No extension", Tone.Neutral),
-                ExtensionCheckStatus.NotCompared => new StampViewModel("Name", "Not compared", Tone.Neutral),
+                ExtensionCheckStatus.NotAssessed => new StampViewModel("Name", "Not compared", Tone.Neutral),
                 _ => new StampViewModel("Name", "Unknown result", Tone.Neutral),
             },
         ];
@@ -454,14 +454,14 @@ public sealed class ReportViewModel
         (string originLine, Tone originTone) = OriginStamp(result.MarkOfTheWeb);
         stamps.Add(new StampViewModel("Origin", originLine, originTone));
 
-        // Only Withheld gets a warning tone, because that hash was not kept when the file changed
-        // while being read.
+        // Only FileChanged gets a warning tone, because that hash was not kept when the file
+        // changed while being read.
         stamps.Add(result.Hash.Status switch
         {
-            HashStatus.Calculated => new StampViewModel("SHA-256", "Calculated", Tone.Neutral),
-            HashStatus.Withheld => new StampViewModel("SHA-256", "Withheld: file changed", Tone.Warning),
+            HashStatus.Computed => new StampViewModel("SHA-256", "Calculated", Tone.Neutral),
+            HashStatus.FileChanged => new StampViewModel("SHA-256", "Withheld: file changed", Tone.Warning),
             HashStatus.NotRequested => new StampViewModel("SHA-256", "Not calculated", Tone.Neutral),
-            HashStatus.Failed => new StampViewModel("SHA-256", "Not available", Tone.Neutral),
+            HashStatus.Unavailable => new StampViewModel("SHA-256", "Not available", Tone.Neutral),
             _ => new StampViewModel("SHA-256", "Unknown result", Tone.Neutral),
         });
 
@@ -473,7 +473,7 @@ public sealed class ReportViewModel
     /// <summary>
     /// Shared by the Signature stamp and the Signature step's status line. Valid with a publisher
     /// must come before plain Valid; e.g. publisher "Contoso Ltd" gives "Valid · Contoso Ltd" with
-    /// a success tone. Only Invalid is Danger and only UntrustedChain is Warning.
+    /// a success tone. Only Invalid is Danger and only Untrusted is Warning.
     /// </summary>
     internal static (string Line, Tone Tone) SignatureStamp(SignatureResult signature)
         => signature.Status switch
@@ -481,12 +481,12 @@ public sealed class ReportViewModel
             SignatureStatus.Valid when signature.Signer?.Publisher is { } publisher
                 => ("Valid · " + Reveal(publisher), Tone.Success),
             SignatureStatus.Valid => ("Valid", Tone.Success),
-            SignatureStatus.Unsigned => ("Not signed", Tone.Neutral),
+            SignatureStatus.NotSigned => ("Not signed", Tone.Neutral),
             SignatureStatus.Invalid => ("Invalid", Tone.Danger),
-            SignatureStatus.UntrustedChain => ("Not trusted on this computer", Tone.Warning),
-            SignatureStatus.NotVerifiable => ("Could not be verified", Tone.Neutral),
-            SignatureStatus.VerificationFailed => ("Could not be read", Tone.Neutral),
-            SignatureStatus.NotApplicable => ("Not applicable to this format", Tone.Neutral),
+            SignatureStatus.Untrusted => ("Not trusted on this computer", Tone.Warning),
+            SignatureStatus.Unverifiable => ("Could not be verified", Tone.Neutral),
+            SignatureStatus.Inaccessible => ("Could not be read", Tone.Neutral),
+            SignatureStatus.Unsupported => ("Not applicable to this format", Tone.Neutral),
             SignatureStatus.NotChecked => ("Not checked", Tone.Neutral),
             _ => ("Unknown result", Tone.Neutral),
         };
@@ -512,7 +512,7 @@ public sealed class ReportViewModel
             MarkOfTheWebStatus.Present => ("Marked, zone unreadable", Tone.Neutral),
             MarkOfTheWebStatus.Absent => ("No Mark-of-the-Web", Tone.Neutral),
             MarkOfTheWebStatus.Unsupported => ("Drive cannot record it", Tone.Neutral),
-            MarkOfTheWebStatus.Failed => ("Could not be read", Tone.Neutral),
+            MarkOfTheWebStatus.Unavailable => ("Could not be read", Tone.Neutral),
             MarkOfTheWebStatus.NotChecked => ("Not checked", Tone.Neutral),
             _ => ("Unknown result", Tone.Neutral),
         };
@@ -523,7 +523,7 @@ public sealed class ReportViewModel
         {
             FindingSeverity.Warning => new FindingViewModel(finding.Code, Reveal(finding.Title), Reveal(finding.Explanation), Tone.Warning, "Worth a careful look"),
             FindingSeverity.Notice => new FindingViewModel(finding.Code, Reveal(finding.Title), Reveal(finding.Explanation), Tone.Info, "Worth knowing"),
-            FindingSeverity.Information => new FindingViewModel(finding.Code, Reveal(finding.Title), Reveal(finding.Explanation), Tone.Neutral, "Background"),
+            FindingSeverity.Info => new FindingViewModel(finding.Code, Reveal(finding.Title), Reveal(finding.Explanation), Tone.Neutral, "Background"),
             _ => new FindingViewModel(finding.Code, Reveal(finding.Title), Reveal(finding.Explanation), Tone.Neutral, "Note"),
         };
 
@@ -657,16 +657,15 @@ public sealed class ReportViewModel
             {
                 Headline = Reveal(metadata.Name) + (metadata.SizeBytes is { } bytes ? ", " + format.ShortSize(bytes) + "." : "."),
                 Fields = fields,
-            };
-
-            // Set after the initializer from the read's stability; any other stability leaves the
-            // explanation null, so no paragraph is shown.
-            step.Explanation = result.Stability switch
-            {
-                ContentStability.Locked => "FileScope stopped other programs from writing to the file while it read it, so every result below describes one version of it.",
-                ContentStability.Shared => "Another program had the file open for writing, so FileScope had to allow writes while reading. Its size and times were the same before and after, which is good but not conclusive evidence that it did not change.",
-                ContentStability.Changed => "The file changed while FileScope read it. The results below may mix two versions of it.",
-                _ => null,
+                // Set from the read's stability; any other stability leaves the explanation null,
+                // so no paragraph is shown.
+                Explanation = result.Stability switch
+                {
+                    ContentStability.Stable => "FileScope stopped other programs from writing to the file while it read it, so every result below describes one version of it.",
+                    ContentStability.NoChangeDetected => "Another program had the file open for writing, so FileScope had to allow writes while reading. Its size and times were the same before and after, which is good but not conclusive evidence that it did not change.",
+                    ContentStability.Changed => "The file changed while FileScope read it. The results below may mix two versions of it.",
+                    _ => null,
+                },
             };
 
             return step;
@@ -740,16 +739,16 @@ public sealed class ReportViewModel
         {
             FileTypeStatus.Identified => (StepState.Done, "Identified", Tone.Neutral),
             FileTypeStatus.Ambiguous => (StepState.Limited, "Ambiguous", Tone.Info),
-            FileTypeStatus.Unknown => (StepState.Limited, "Not recognised", Tone.Neutral),
+            FileTypeStatus.Unrecognized => (StepState.Limited, "Not recognised", Tone.Neutral),
             FileTypeStatus.Empty => (StepState.Done, "Empty", Tone.Neutral),
-            FileTypeStatus.NotDownloaded => (StepState.Unavailable, "Not read", Tone.Neutral),
+            FileTypeStatus.Unavailable => (StepState.Unavailable, "Not read", Tone.Neutral),
             _ => (StepState.Limited, "Unknown result", Tone.Neutral),
         };
 
         // A mismatch overrides the tone chosen from the type status and adds to its text, e.g.
         // "Identified" becomes "Identified · name differs" with a warning tone, whatever the type
         // status was.
-        if (extension.Status == ExtensionCheckStatus.Mismatched)
+        if (extension.Status == ExtensionCheckStatus.Mismatch)
         {
             status += " · name differs";
             tone = Tone.Warning;
@@ -761,9 +760,9 @@ public sealed class ReportViewModel
         {
             FileTypeStatus.Identified when type.Match is { } found => "The bytes say: " + Reveal(found.Type.Name) + ".",
             FileTypeStatus.Ambiguous => "The content fits more than one format.",
-            FileTypeStatus.Unknown => "No signature FileScope knows matched the content.",
+            FileTypeStatus.Unrecognized => "No signature FileScope knows matched the content.",
             FileTypeStatus.Empty => "The file has no content.",
-            FileTypeStatus.NotDownloaded => "The content could not be examined.",
+            FileTypeStatus.Unavailable => "The content could not be examined.",
             _ => "This version of FileScope does not recognise the engine's answer about the content.",
         };
 
@@ -773,7 +772,7 @@ public sealed class ReportViewModel
         [
             type.Detail is { } detail ? Reveal(detail) : null,
             Reveal(extension.Explanation),
-            extension.Status == ExtensionCheckStatus.Mismatched
+            extension.Status == ExtensionCheckStatus.Mismatch
                 ? "A mismatch is a reason to look closer, not proof of harm: files are often renamed or saved with the wrong extension."
                 : null,
         ];
@@ -797,9 +796,9 @@ public sealed class ReportViewModel
         HashResult hash = result.Hash;
         List<FieldViewModel> fields = [];
 
-        // Requires both the Calculated status and a hash value; the copy action gives the hash
+        // Requires both the Computed status and a hash value; the copy action gives the hash
         // unchanged.
-        if (hash.Status == HashStatus.Calculated && hash.Sha256 is { } sha256)
+        if (hash.Status == HashStatus.Computed && hash.Sha256 is { } sha256)
         {
             fields.Add(new FieldViewModel("SHA-256", sha256)
             {
@@ -819,22 +818,22 @@ public sealed class ReportViewModel
 
         (StepState state, string status, Tone tone, string headline, string? explanation) = hash.Status switch
         {
-            HashStatus.Calculated => (StepState.Done, "Calculated", Tone.Neutral,
+            HashStatus.Computed => (StepState.Done, "Calculated", Tone.Neutral,
                 "The SHA-256 of the whole file.",
                 "Compare it with the hash a publisher lists for its download: if the two are equal, this is the same file, byte for byte. A hash alone does not say whether a file is safe."),
-            HashStatus.Withheld => (StepState.Limited, "Withheld", Tone.Warning,
+            HashStatus.FileChanged => (StepState.Limited, "Withheld", Tone.Warning,
                 "Withheld because the file changed while it was read.",
                 Reveal(hash.Detail ?? "A hash of a file that changed while being read would describe neither version reliably.")),
             HashStatus.NotRequested => (StepState.Unavailable, "Not calculated", Tone.Neutral,
                 "Not calculated in this inspection.", null),
-            HashStatus.Failed => (StepState.Unavailable, "Not available", Tone.Neutral,
+            HashStatus.Unavailable => (StepState.Unavailable, "Not available", Tone.Neutral,
                 "The SHA-256 could not be calculated.", hash.Detail is { } failure ? Reveal(failure) : null),
             _ => (StepState.Limited, "Unknown result", Tone.Neutral,
                 "This version of FileScope does not recognise the engine's answer about the SHA-256.",
                 hash.Detail is { } other ? Reveal(other) : null),
         };
 
-        // A Withheld result uses the engine's detail when there is one, else a fixed sentence;
+        // A FileChanged result uses the engine's detail when there is one, else a fixed sentence;
         // NotRequested has no explanation.
         return new StepViewModel(StepKey.Fingerprint, state, status, tone)
         {
@@ -852,7 +851,7 @@ public sealed class ReportViewModel
     {
         SignatureResult signature = result.Signature;
         SignerInfo? signer = signature.Signer;
-        // Only Valid counts as trusted. UntrustedChain also matches the file but is still shown
+        // Only Valid counts as trusted. Untrusted also matches the file but is still shown
         // with "claimed" labels, because the certificate is not trusted on this computer.
         bool trusted = signature.Status == SignatureStatus.Valid;
         List<FieldViewModel> fields = [];
@@ -968,25 +967,25 @@ public sealed class ReportViewModel
                     ? "Signed by " + Reveal(valid) + "."
                     : "Signed; the certificate names no publisher.",
                 "A valid signature tells you who signed the file and that it has not changed since. It does not tell you the file is safe. Checked offline: a certificate revoked after this computer last updated its revocation data cannot be detected."),
-            SignatureStatus.Unsigned => (StepState.Done,
+            SignatureStatus.NotSigned => (StepState.Done,
                 "Not signed.",
                 "This kind of file can carry a signature, but this one has none, and no security catalog on this computer lists it. Many legitimate files are unsigned; without a signature, FileScope cannot tell who made it."),
             SignatureStatus.Invalid => (StepState.Done,
                 "A signature is present, but it does not verify.",
                 "The file may have been changed after it was signed, or the signature is damaged. Any name in it is unconfirmed. " + DetailSentence(signature.Detail)),
-            SignatureStatus.UntrustedChain => (StepState.Done,
+            SignatureStatus.Untrusted => (StepState.Done,
                 "The signature matches the file, but its certificate is not trusted here.",
                 "The file has not changed since it was signed, but this computer does not trust the certificate that signed it, so the name in it is unconfirmed. " + DetailSentence(signature.Detail)),
-            SignatureStatus.NotVerifiable => (StepState.Unavailable,
+            SignatureStatus.Unverifiable => (StepState.Unavailable,
                 "Windows could not reach a verdict.",
                 "Neither signed nor unsigned can be concluded. " + DetailSentence(signature.Detail)),
-            SignatureStatus.VerificationFailed => (StepState.Unavailable,
+            SignatureStatus.Inaccessible => (StepState.Unavailable,
                 "The file could not be read for verification.", DetailSentence(signature.Detail)),
-            SignatureStatus.NotApplicable => (StepState.Done,
+            SignatureStatus.Unsupported => (StepState.Done,
                 "This kind of file does not carry a Windows signature.",
                 "Windows can only verify signatures in program files, installers, scripts and a few other formats, and no security catalog lists this file. That is normal for documents, images, archives and text."),
             SignatureStatus.NotChecked => (StepState.Unavailable, "Not checked.",
-                result.Status == InspectionStatus.NotDownloaded
+                result.Status == InspectionStatus.OnlineOnly
                     ? "The content was not downloaded, so the signature was not checked."
                     : DetailSentence(signature.Detail)),
             _ => (StepState.Limited, "The engine reported a result this version of FileScope does not know.",
@@ -1083,9 +1082,9 @@ public sealed class ReportViewModel
                 "This does not mean the file is trustworthy. Many programs never add the mark, it is lost when a file is copied through a drive or share that cannot store it, and anyone can remove it."),
             MarkOfTheWebStatus.Unsupported => (StepState.Done, "This drive cannot store a Mark-of-the-Web.",
                 "Its file system has no alternate data streams (FAT32, exFAT and many network or cloud folders), so no mark can exist here and its absence says nothing about where the file came from."),
-            MarkOfTheWebStatus.Failed => (StepState.Unavailable, "The Mark-of-the-Web could not be read.", DetailSentence(mark.Detail)),
+            MarkOfTheWebStatus.Unavailable => (StepState.Unavailable, "The Mark-of-the-Web could not be read.", DetailSentence(mark.Detail)),
             MarkOfTheWebStatus.NotChecked => (StepState.Unavailable, "Not checked.",
-                result.Status == InspectionStatus.NotDownloaded ? "The content was not downloaded, so the mark was not read." : DetailSentence(mark.Detail)),
+                result.Status == InspectionStatus.OnlineOnly ? "The content was not downloaded, so the mark was not read." : DetailSentence(mark.Detail)),
             _ => (StepState.Limited, "The engine reported a result this version of FileScope does not know.", DetailSentence(mark.Detail)),
         };
 
@@ -1119,16 +1118,16 @@ public sealed class ReportViewModel
     }
 
     /// <summary>
-    /// The note under the Extension row; NotCompared explains that the type was not identified
+    /// The note under the Extension row; NotAssessed explains that the type was not identified
     /// firmly enough to compare.
     /// </summary>
     private static string ExtensionVerdict(ExtensionCheck extension)
         => extension.Status switch
         {
-            ExtensionCheckStatus.Matched => "Matches the content.",
-            ExtensionCheckStatus.Mismatched => "Does not match the content.",
+            ExtensionCheckStatus.Consistent => "Matches the content.",
+            ExtensionCheckStatus.Mismatch => "Does not match the content.",
             ExtensionCheckStatus.NoExtension => "The name has no extension, so Windows will ask which program to use.",
-            ExtensionCheckStatus.NotCompared => "Not compared: the content was not identified with enough confidence.",
+            ExtensionCheckStatus.NotAssessed => "Not compared: the content was not identified with enough confidence.",
             _ => "This version of FileScope does not recognise the engine's answer about the name.",
         };
 
@@ -1139,15 +1138,15 @@ public sealed class ReportViewModel
     private static string ProblemText(SignatureProblem problem, string? detail)
         => problem switch
         {
-            SignatureProblem.ContentChanged => "The content no longer matches what was signed: the file was changed after signing.",
-            SignatureProblem.Malformed => "The signature data is damaged or is not a valid signature.",
+            SignatureProblem.ContentModified => "The content no longer matches what was signed: the file was changed after signing.",
+            SignatureProblem.MalformedSignature => "The signature data is damaged or is not a valid signature.",
             SignatureProblem.UntrustedRoot => "The certificate chain ends at a root certificate this computer does not trust, often a self-signed one.",
-            SignatureProblem.RootUnavailable => "The certificate chain could not be completed from what this computer has offline.",
-            SignatureProblem.UntrustedCertificate => "A certificate in the chain is marked as untrusted on this computer.",
-            SignatureProblem.ExpiredOrNotYetValid => "A certificate had expired, or was not yet valid, and no trusted timestamp covers the signing time.",
+            SignatureProblem.IncompleteChain => "The certificate chain could not be completed from what this computer has offline.",
+            SignatureProblem.ExplicitlyDistrusted => "A certificate in the chain is marked as untrusted on this computer.",
+            SignatureProblem.Expired => "A certificate had expired, or was not yet valid, and no trusted timestamp covers the signing time.",
             SignatureProblem.Revoked => "A certificate in the chain is revoked, according to revocation data already on this computer.",
-            SignatureProblem.MissingCodeSigningEku => "The certificate is not meant for signing code.",
-            SignatureProblem.PolicyViolation => "Local policy does not allow trusting this signature, for example because of a weak hash algorithm.",
+            SignatureProblem.NotValidForCodeSigning => "The certificate is not meant for signing code.",
+            SignatureProblem.DisallowedByPolicy => "Local policy does not allow trusting this signature, for example because of a weak hash algorithm.",
             _ => detail is null ? "Windows reported a problem without further detail." : Reveal(detail),
         };
 
@@ -1202,7 +1201,7 @@ public sealed class ReportViewModel
             FileTypeCategory.Font => "Font",
             FileTypeCategory.Database => "Database",
             FileTypeCategory.Text => "Text",
-            FileTypeCategory.System => "Windows system data",
+            FileTypeCategory.SystemData => "Windows system data",
             FileTypeCategory.Other => "Other",
             _ => "Category unknown to this version of FileScope",
         };
@@ -1214,7 +1213,7 @@ public sealed class ReportViewModel
     internal static string ZoneName(SecurityZone zone)
         => zone switch
         {
-            SecurityZone.MyComputer => "This computer",
+            SecurityZone.LocalMachine => "This computer",
             SecurityZone.LocalIntranet => "Local intranet",
             SecurityZone.TrustedSites => "Trusted sites",
             SecurityZone.Internet => "Internet",

@@ -5,7 +5,7 @@
  * notices. The State and StateText setters also raise a notice for AccessibleName, a computed
  * property that has no setter of its own to announce it. Tone raises only its own notice.
  */
-using FileScope.Presentation.Mvvm;
+using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace FileScope.Presentation.ViewModels;
 

@@ -3,6 +3,8 @@
  * that would move the cursor, break the line, hide itself or reorder what follows is written as a
  * visible marker naming its code point, and the result is cut to a maximum length with a visible
  * mark. IsDeceptive is the one table of invisible, direction-changing and lookalike characters.
+ * Escape writes <U+XXXX> for the command line, Reveal writes ⟨U+XXXX⟩ for the window and can keep
+ * line breaks, and ContainsHidden tells whether a value has any character they would mark.
  */
 using System.Buffers;
 using System.Globalization;
@@ -22,6 +24,33 @@ public static class DisplayText
     /// </summary>
     public static string Escape(string? value, int maximumLength = 1024)
         => Mark(value, maximumLength, "<U+", ">", keepLineBreaks: false) ?? string.Empty;
+
+    /// <summary>
+    /// The value with every hidden character written as <c>⟨U+XXXX⟩</c>, at most
+    /// <paramref name="maximumLength"/> characters long; line feeds and carriage returns stay as
+    /// they are when <paramref name="keepLineBreaks"/> is set. <see langword="null"/> for
+    /// <see langword="null"/>.
+    /// </summary>
+    public static string? Reveal(string? value, int maximumLength, bool keepLineBreaks = false)
+        => Mark(value, maximumLength, "⟨U+", "⟩", keepLineBreaks);
+
+    /// <summary>Whether the value has a character that Escape and Reveal mark, line breaks included.</summary>
+    public static bool ContainsHidden(string value)
+    {
+        for (var index = 0; index < value.Length;)
+        {
+            // An unpaired surrogate is marked too.
+            if (Rune.DecodeFromUtf16(value.AsSpan(index), out var rune, out var consumed) != OperationStatus.Done
+                || IsHidden(rune.Value))
+            {
+                return true;
+            }
+
+            index += consumed;
+        }
+
+        return false;
+    }
 
     /// <summary>
     /// Whether a code point is invisible formatting, changes the direction of the text around it,

@@ -78,6 +78,7 @@ public sealed class FileInspectorTests
     /// <summary>A file in memory that can grow once while it is hashed, or fail past an offset.</summary>
     private sealed class FakeFile(byte[] content) : IInspectableFile
     {
+        private readonly int _length = content.Length;
         private byte[] _content = content;
 
         public bool GrowAfterFirstRead { get; init; }
@@ -99,7 +100,7 @@ public sealed class FileInspectorTests
 
             var count = (int)Math.Max(0, Math.Min(buffer.Length, _content.Length - offset));
             _content.AsSpan((int)Math.Min(offset, _content.Length), count).CopyTo(buffer);
-            if (GrowAfterFirstRead && offset > 0 && _content.Length == content.Length)
+            if (GrowAfterFirstRead && offset > 0 && _content.Length == _length)
             {
                 Array.Resize(ref _content, _content.Length + 10);
             }

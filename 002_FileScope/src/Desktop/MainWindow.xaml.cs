@@ -17,8 +17,8 @@ using System.Windows.Input;
 using System.Windows.Media;
 using FileScope.Desktop.Controls;
 using FileScope.Desktop.Services;
-using FileScope.Presentation.Mvvm;
-using FileScope.Presentation.Text;
+using CommunityToolkit.Mvvm.Input;
+using FileScope.Core;
 using FileScope.Presentation.ViewModels;
 using Microsoft.Win32;
 using Application = System.Windows.Application;
@@ -151,8 +151,8 @@ public partial class MainWindow : Window
             // Delivered after layout, so a button disabled under focus has already given it up.
             Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded,
                 (Action)RestoreLostFocus);
-            // Only the change into Ready scrolls; other states keep the reader's position.
-            if (e.PropertyName == nameof(MainViewModel.State) && _viewModel.State == ViewState.Ready)
+            // Only the change into Report scrolls; other states keep the reader's position.
+            if (e.PropertyName == nameof(MainViewModel.State) && _viewModel.State == ViewState.Report)
                 ContentScroller.ScrollToTop(); // a checked path starts a new report
         }
     }
@@ -302,9 +302,9 @@ public partial class MainWindow : Window
         // the drag.
         var kind = DroppedFiles.Peek(e.Data);
         e.Handled = true;
-        // For Nothing the overlay is hidden, so a drag that turns unusable midway clears the
+        // For None the overlay is hidden, so a drag that turns unusable midway clears the
         // prompt.
-        if (kind == DropKind.Nothing)
+        if (kind == DropKind.None)
         {
             e.Effects = DragDropEffects.None;
             HideDropOverlay();

@@ -172,6 +172,7 @@ public sealed class FileInspector : IFileInspector
         using var sha256 = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         var buffer = new byte[HashBufferLength];
         long offset = 0;
+        bool changed;
         try
         {
             int read;
@@ -182,13 +183,15 @@ public sealed class FileInspector : IFileInspector
                 offset += read;
                 progress?.Report(new InspectionProgress(InspectionStage.Hashing, offset, before.Length));
             }
+
+            changed = offset != before.Length || file.CaptureVersion() != before;
         }
         catch (IOException exception)
         {
             return new HashResult { Status = HashStatus.Unavailable, BytesHashed = offset, Detail = exception.Message };
         }
 
-        if (offset != before.Length || file.CaptureVersion() != before)
+        if (changed)
         {
             return new HashResult
             {

@@ -11,9 +11,10 @@ using FileScope.Windows;
 
 NativeLibraryPolicy.RestrictToSystem32();
 
-if (!Console.IsOutputRedirected && !Console.IsErrorRedirected)
+if (OperatingSystem.IsWindows() && !Console.IsOutputRedirected && !Console.IsErrorRedirected)
 {
-    // Only changed when neither stream is redirected, so piped or file output keeps the default
+    // Only changed on Windows, whose console takes UTF-16 (a terminal elsewhere takes the default
+    // UTF-8), and only when neither stream is redirected, so piped or file output keeps the default
     // encoding.
     Console.OutputEncoding = new UnicodeEncoding(bigEndian: false, byteOrderMark: false);
 }

@@ -5,9 +5,8 @@
  */
 namespace FileScope.Contracts;
 
-public sealed record FileTypeResult
+public sealed partial record FileTypeResult
 {
-    public required FileTypeStatus Status { get; init; }
     public FileTypeCategory? Category { get; init; }
     public string? MimeType { get; init; }
     public IdentificationConfidence? Confidence { get; init; }

@@ -3,7 +3,7 @@ namespace FileScope.Contracts;
 /// <summary>
 /// The answer to “what kind of file is this, really?” — a verdict plus the evidence behind it.
 /// </summary>
-public sealed record FileTypeResult
+public sealed partial record FileTypeResult
 {
     /// <summary>
     /// The verdict. Check this first; the shape of the rest of the result depends on it.

@@ -2,6 +2,8 @@
  * Groups the MD5, SHA-1 and SHA-256 results, each of which is null when absent, together with
  * ContentStability, which starts at NotRead.
  */
+using System.Security.Cryptography;
+
 namespace FileScope.Contracts;
 
 public sealed record HashChecksResult
@@ -16,12 +18,10 @@ public sealed record HashChecksResult
 /// Each hash carries a required status and its value, and may hold a reference value with a flag
 /// saying whether the two matched.
 /// </summary>
-public sealed record HashResult
+public sealed partial record HashResult
 {
-    public required HashStatus Status { get; init; }
     public HashAlgorithmName Algorithm { get; init; }
     public string? Value { get; init; }
     public string? ReferenceValue { get; init; }
     public bool? ReferenceMatches { get; init; }
-    public string? Detail { get; init; }
 }

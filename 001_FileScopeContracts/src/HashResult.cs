@@ -3,7 +3,7 @@ namespace FileScope.Contracts;
 /// <summary>
 /// SHA-256 digest, or why one is absent. Always a digest of the complete file.
 /// </summary>
-public sealed record HashResult
+public sealed partial record HashResult
 {
     /// <summary>
     /// The verdict: read state, worker failure, cancellation, or a skip because metadata says the source is

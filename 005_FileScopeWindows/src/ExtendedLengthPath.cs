@@ -29,7 +29,7 @@ public static class ExtendedLengthPath
     internal const string UncPrefix = @"\\?\UNC\";
 
     /// <summary>
-    /// The prefix for a device path. A path written this way already bypasses normalization.
+    /// The prefix for a device path. Unlike an extended-length path, Windows still normalizes it.
     /// </summary>
     private const string DevicePrefix = @"\\.\";
 
@@ -117,10 +117,9 @@ public static class ExtendedLengthPath
     {
         ArgumentException.ThrowIfNullOrEmpty(path, nameof(path));
 
-        // Prefixed paths skip the folder check because they are taken literally, and nothing is
+        // Extended paths skip the folder check because they are taken literally, and nothing is
         // removed from their names.
-        if (!path.StartsWith(Prefix, StringComparison.Ordinal) &&
-            !path.StartsWith(DevicePrefix, StringComparison.Ordinal))
+        if (!path.StartsWith(Prefix, StringComparison.Ordinal))
         {
             // Only the directory part is scanned, split on both separator kinds, so a final name
             // such as report. is never checked; for C:\Folder.\file.txt the components are C: and
@@ -188,10 +187,10 @@ public static class ExtendedLengthPath
     /// </summary>
     private static bool IsSpelledExactly(string path)
     {
-        // Prefixed paths count as exact whatever they contain, because For returns or rewrites
-        // them without parsing.
-        if (path.StartsWith(Prefix, StringComparison.Ordinal) ||
-            path.StartsWith(DevicePrefix, StringComparison.Ordinal))
+        // Extended paths count as exact whatever they contain, because For returns them without
+        // parsing. A device path is normalized by Windows, so its "." component below sends it to
+        // Path.GetFullPath like any other spelling.
+        if (path.StartsWith(Prefix, StringComparison.Ordinal))
         {
             return true;
         }

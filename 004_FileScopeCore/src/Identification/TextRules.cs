@@ -3,7 +3,7 @@
  * most the first 8 KiB, chooses UTF-16 from a byte-order mark or else demands zero-free, valid
  * UTF-8 (forgiving a character cut by the sample end), then requires mostly printable characters.
  * Detect matches the decoded text, leading whitespace removed, against an ordered chain of
- * prefixes where the first match wins, falling back to plain Text at Possible confidence.
+ * prefixes where the first match wins, falling back to plain Text at Low confidence.
  */
 using System.Text;
 using System.Text.Unicode;

@@ -17,9 +17,7 @@ public sealed partial record FileTypeResult
     public FileTypeMatch? Match { get; init; }
 
     /// <summary>
-    /// Other plausible types worth showing under <see cref="Match"/>: same-bucket disagreement, a weaker read, or
-    /// <see cref="FileTypeStatus.MatchesName"/> / <see cref="FileTypeStatus.Mismatch"/> guesses when the rungs left
-    /// <see cref="Match"/> empty.
+    /// Other plausible types worth showing under <see cref="Match"/>: same-bucket disagreement or a weaker read.
     /// </summary>
     public IReadOnlyList<FileTypeMatch> Alternatives { get; init; } = Array.Empty<FileTypeMatch>();
 
@@ -29,6 +27,6 @@ public sealed partial record FileTypeResult
     /// </summary>
     public int BytesExamined { get; init; }
 
-    /// <summary>Extra human-readable context, used mainly with <see cref="FileTypeStatus.Unknown"/> and <see cref="FileTypeStatus.Suspicious"/>.</summary>
+    /// <summary>Extra human-readable context, used mainly with <see cref="FileTypeStatus.Unrecognized"/> and <see cref="FileTypeStatus.Unavailable"/>.</summary>
     public string? Detail { get; init; }
 }

@@ -6,9 +6,8 @@ namespace FileScope.Contracts;
 public sealed partial record HashResult
 {
     /// <summary>
-    /// The verdict: read state, worker failure, cancellation, or a skip because metadata says the source is
-    /// enormous. That last skip is normalized as <see cref="HashStatus.Cancelled"/> in v1 (RFC-001 D4);
-    /// callers inspect <see cref="Detail"/> when policy — not a real user cancel — triggered it.
+    /// The verdict: computed, not requested, withheld because the file changed while it was read, or
+    /// unavailable.
     /// </summary>
     public required HashStatus Status { get; init; }
 
@@ -19,8 +18,8 @@ public sealed partial record HashResult
     public long? BytesHashed { get; init; }
 
     /// <summary>
-    /// Errno name/message for <see cref="HashStatus.ReadError"/>, raw detail for <see cref="HashStatus.AccessDenied"/>,
-    /// or the read-time size cap when the file grew past it (RFC-001 D5). Absent on plain success.
+    /// The read or open error for <see cref="HashStatus.Unavailable"/>, or why the digest was withheld for
+    /// <see cref="HashStatus.FileChanged"/>. Absent on plain success.
     /// </summary>
     public string? Detail { get; init; }
 }

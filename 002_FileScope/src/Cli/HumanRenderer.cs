@@ -106,7 +106,7 @@ internal sealed class HumanRenderer
     }
 
     /// <summary>
-    /// Stability only qualifies the Inspected status. Undefined enum values fall to the generic
+    /// Stability only qualifies the Completed status. Undefined enum values fall to the generic
     /// texts.
     /// </summary>
     private static string StatusText(FileInspectionResult result) => result.Status switch
@@ -204,7 +204,7 @@ internal sealed class HumanRenderer
     private void RenderSignature(SignatureResult signature)
     {
         Heading("Signature");
-        // The source suffix is attached only to the Valid, Invalid and UntrustedPublisher texts.
+        // The source suffix is attached only to the Valid, Invalid and Untrusted texts.
         var source = signature.Source switch
         {
             SignatureSource.Embedded => " (embedded)",

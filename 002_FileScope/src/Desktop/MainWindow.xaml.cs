@@ -213,7 +213,7 @@ public partial class MainWindow : Window
                 _viewModel.StopCommand.Execute(null);
                 e.Handled = true;
             }
-            else if (System.Windows.Input.Keyboard.FocusedElement is TextBox box
+            else if (Keyboard.FocusedElement is TextBox box
                 && !box.IsReadOnly && box.Text.Length > 0)
             {
                 box.Clear();
@@ -230,7 +230,7 @@ public partial class MainWindow : Window
             }
         }
         else if (key == Key.V && Keyboard.Modifiers == ModifierKeys.Control
-            && System.Windows.Input.Keyboard.FocusedElement is not TextBox { IsReadOnly: false }
+            && Keyboard.FocusedElement is not TextBox { IsReadOnly: false }
             && PasteFromClipboard())
         {
             e.Handled = true; // a real paste in the path box keeps its characters

@@ -165,7 +165,7 @@ public partial class MainWindow : Window
     {
         // Returns early only when the window is neither active nor holds the keyboard focus, so
         // focus is never pulled from another application.
-        if (!IsActive && !IsKeyboardFocusWithin) return; // the inactive-window contract
+        if (!IsActive && !IsKeyboardFocusWithin) return;
 
         var focused = Keyboard.FocusedElement;
         if (focused is DependencyObject dependency

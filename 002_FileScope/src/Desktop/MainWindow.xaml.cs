@@ -113,7 +113,7 @@ public partial class MainWindow : Window
 
     public double? ZoomPreference => _zoomPreference;
 
-    /// <summary>Restore the remembered preference, then start the work that preference asked for.</summary>
+    /// <summary>Starts the work the start-up options ask for: a path given at start is inspected.</summary>
     public Task InitializeAsync() => _viewModel.InitializeAsync(_startup);
 
     private async void OnLoaded(object sender, RoutedEventArgs e)

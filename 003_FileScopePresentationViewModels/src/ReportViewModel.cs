@@ -653,7 +653,7 @@ public sealed class ReportViewModel
             // The File step is always Done with a neutral "Read" status; the headline is the name
             // with the short size after it, or just the name and a full stop when the size is
             // unknown.
-            StepViewModel step = new(StepKey.File, StepState.Done, "Read", Tone.Neutral)
+            return new StepViewModel(StepKey.File, StepState.Done, "Read", Tone.Neutral)
             {
                 Headline = Reveal(metadata.Name) + (metadata.SizeBytes is { } bytes ? ", " + format.ShortSize(bytes) + "." : "."),
                 Fields = fields,
@@ -667,8 +667,6 @@ public sealed class ReportViewModel
                     _ => null,
                 },
             };
-
-            return step;
         }
 
         // The local function is called once, and its step is this method's result.

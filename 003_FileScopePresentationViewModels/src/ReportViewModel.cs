@@ -961,8 +961,8 @@ public sealed class ReportViewModel
         var (state, headline, explanation) = signature.Status switch
         {
             SignatureStatus.Valid => (StepState.Done,
-                signer?.Publisher is { } valid
-                    ? "Signed by " + Reveal(valid) + "."
+                signer?.Publisher is { } publisher
+                    ? "Signed by " + Reveal(publisher) + "."
                     : "Signed; the certificate names no publisher.",
                 "A valid signature tells you who signed the file and that it has not changed since. It does not tell you the file is safe. Checked offline: a certificate revoked after this computer last updated its revocation data cannot be detected."),
             SignatureStatus.NotSigned => (StepState.Done,
@@ -1088,9 +1088,9 @@ public sealed class ReportViewModel
 
         // For a present mark, the engine's detail is placed before the fixed explanation; for
         // other statuses the detail is already part of the explanation through DetailSentence.
-        if (mark.Status == MarkOfTheWebStatus.Present && mark.Detail is { } letter)
+        if (mark.Status == MarkOfTheWebStatus.Present && mark.Detail is { } detail)
         {
-            explanation = Reveal(letter) + " " + explanation;
+            explanation = Reveal(detail) + " " + explanation;
         }
 
         // The status line and tone come from OriginStamp, as the Origin stamp does. Trim removes
@@ -1295,7 +1295,7 @@ public sealed class ReportViewModel
         string firstWord = name.Split(' ', '-')[0];
         // Only the first letter is compared, in upper case, so lower-case names are judged the
         // same way.
-        char starts = char.ToUpperInvariant(name[0]);
+        char firstLetter = char.ToUpperInvariant(name[0]);
 
         // An all-caps acronym goes by how it is read, not by how it is written.
         bool vowelSound;
@@ -1305,7 +1305,7 @@ public sealed class ReportViewModel
         if (firstWord.Length > 1 && firstWord.All(static character => char.IsUpper(character) || char.IsDigit(character)))
         {
             // Letters whose spoken names begin with a vowel sound, except acronyms read as words: RAR, MOV.
-            vowelSound = "AEFHILMNORSX".Contains(starts) && firstWord is not ("RAR" or "MOV" or "MID" or "OGG" or "ELF" or "MIDI" or "AVIF" or "HEIC" or "HEIF");
+            vowelSound = "AEFHILMNORSX".Contains(firstLetter) && firstWord is not ("RAR" or "MOV" or "MID" or "OGG" or "ELF" or "MIDI" or "AVIF" or "HEIC" or "HEIF");
 
             // These three are first excluded and then set back to true, so "ELF executable" ends
             // up as "an ELF executable".
@@ -1317,7 +1317,7 @@ public sealed class ReportViewModel
         else
         {
             // A vowel letter gets "an", unless the word begins with a consonant sound, as in "Unicode" or "One".
-            vowelSound = "AEIOU".Contains(starts) && !name.StartsWith("Uni", StringComparison.OrdinalIgnoreCase)
+            vowelSound = "AEIOU".Contains(firstLetter) && !name.StartsWith("Uni", StringComparison.OrdinalIgnoreCase)
                 && !name.StartsWith("Us", StringComparison.OrdinalIgnoreCase)
                 && !name.StartsWith("Uti", StringComparison.OrdinalIgnoreCase)
                 && !name.StartsWith("Eu", StringComparison.OrdinalIgnoreCase)

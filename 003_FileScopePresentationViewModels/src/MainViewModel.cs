@@ -468,7 +468,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         // Any run still held is cancelled before being replaced, so its progress and result fail
         // the reference checks.
         var run = new InspectionRun(unchecked(++_generation));
-        _run?.Detach();
+        _run?.Cancel();
         _run = run;
 
         // The panel's name is cut from the path as given, by plain separator search, without any
@@ -516,7 +516,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         }
         finally
         {
-            // Runs on every exit, including propagating exceptions. After it, Detach on this run
+            // Runs on every exit, including propagating exceptions. After it, Cancel on this run
             // no longer cancels, because Cancel on a disposed source throws
             // ObjectDisposedException.
             run.Dispose();
@@ -551,7 +551,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         // Cleared before cancelling, so the run's own catch and completion see it superseded and
         // leave this stopped panel in place.
         _run = null;
-        run.Detach();
+        run.Cancel();
         ShowStopped();
     }
 
@@ -919,7 +919,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         _disposed = true;
 
         // Cancels any live run and forgets it, so its result fails Complete and is never shown.
-        _run?.Detach();
+        _run?.Cancel();
         _run = null;
         _messageTimer?.Dispose();
     }
@@ -946,7 +946,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         /// <summary>
         /// Cancels the token unless the run is already disposed. Repeated calls cancel nothing new.
         /// </summary>
-        public void Detach()
+        public void Cancel()
         {
             if (!_disposed)
             {
@@ -956,7 +956,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 
         public void Dispose()
         {
-            // The flag is set before the source is disposed, so any later Detach skips Cancel.
+            // The flag is set before the source is disposed, so any later Cancel skips the source's Cancel.
             _disposed = true;
             _cancellation.Dispose();
         }

@@ -38,11 +38,11 @@ internal static class DocumentRules
         if (header.StartsWith("%!PS"u8))
         {
             // Only the full "%!PS-Adobe-" prefix earns High; a bare "%!PS" is Medium.
-            var version = header.StartsWith("%!PS-Adobe-"u8)
+            var confidence = header.StartsWith("%!PS-Adobe-"u8)
                 ? IdentificationConfidence.High : IdentificationConfidence.Medium;
             // AsciiAt quotes up to 14 printable bytes, so "%!PS-Adobe-3.0" followed by a newline
             // is shown whole and the newline is dropped.
-            candidates.Add(new Candidate(KnownFileTypes.PostScript, version, 0,
+            candidates.Add(new Candidate(KnownFileTypes.PostScript, confidence, 0,
                 $"Starts with the PostScript signature \"{header.AsciiAt(0, 14)}\"."));
         }
 

@@ -46,13 +46,13 @@ internal static class DocumentRules
                 $"Starts with the PostScript signature \"{header.AsciiAt(0, 14)}\"."));
         }
 
-        if (header.StartsWith((ReadOnlySpan<byte>)new byte[] { 0xC5, 0xD0, 0xD3, 0xC6 }))
+        if (header.StartsWith(new byte[] { 0xC5, 0xD0, 0xD3, 0xC6 }))
         {
             candidates.Add(High(KnownFileTypes.BinaryEps,
                 "Starts with the binary EPS signature 0xC5D0D3C6."));
         }
 
-        if (header.StartsWith((ReadOnlySpan<byte>)new byte[] { 0xD0, 0xCF, 0x11, 0xE0, 0xA1, 0xB1, 0x1A, 0xE1 }))
+        if (header.StartsWith(new byte[] { 0xD0, 0xCF, 0x11, 0xE0, 0xA1, 0xB1, 0x1A, 0xE1 }))
         {
             candidates.Add(High(KnownFileTypes.CompoundFile,
                 "Starts with the OLE compound file signature 0xD0CF11E0A1B11AE1. Legacy Office documents, Windows Installer packages and Outlook messages all use this container."));
@@ -67,7 +67,7 @@ internal static class DocumentRules
                 "Starts with the compiled HTML Help signature \"ITSF\", version 3."));
         }
 
-        if (header.StartsWith((ReadOnlySpan<byte>)new byte[]
+        if (header.StartsWith(new byte[]
         {
             0x4C, 0, 0, 0, 0x01, 0x14, 0x02, 0, 0, 0, 0, 0, 0xC0, 0, 0, 0,
             0, 0, 0, 0x46,

@@ -91,11 +91,11 @@ internal static class ExecutableRules
         // signature lies beyond it.
         if (peSeek > 0 && header.HasAt(peSeek, "PE\0\0"u8))
         {
-            var peId = "0x" + peSeek.ToString("X", CultureInfo.InvariantCulture);
+            var peOffsetHex = "0x" + peSeek.ToString("X", CultureInfo.InvariantCulture);
             // A truncated header still gives a High candidate, with a note added to the proof. The
             // description is null when even the COFF fields cannot be read.
             var description = DescribePe(in header, peSeek, out var truncated);
-            var proof = $"Starts with \"MZ\", and the header it points to at offset {peId} reads \"PE\\0\\0\".";
+            var proof = $"Starts with \"MZ\", and the header it points to at offset {peOffsetHex} reads \"PE\\0\\0\".";
             if (truncated)
             {
                 proof += " The PE header is cut short, so the file is truncated or damaged.";

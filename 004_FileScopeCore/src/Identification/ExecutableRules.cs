@@ -208,15 +208,15 @@ internal static class ExecutableRules
 
             // The data directory count ends the fixed fields; a header that claims it, or a
             // first directory entry, but whose bytes stop short is truncated.
-            var sectionTable = optionalHeader + (magic == Pe32PlusMagic ? 108 : 92);
+            var directoryCountOffset = optionalHeader + (magic == Pe32PlusMagic ? 108 : 92);
             // Truncation is judged at the directory count, 92 (PE32) or 108 (PE32+) bytes into the
             // optional header. It is flagged when the declared size covers the count but its four
             // bytes cannot be read. It is also flagged when the count is nonzero and the declared
             // size covers the first entry, but that entry's size field at +8 cannot be read.
-            var advertised = optionalHeaderSize >= sectionTable - optionalHeader + 4
-                && (!header.TryUInt32LittleEndian(sectionTable, out var sections)
-                    || (sections > 0 && optionalHeaderSize >= sectionTable - optionalHeader + 12
-                        && !header.TryUInt32LittleEndian(sectionTable + 8, out _)));
+            var advertised = optionalHeaderSize >= directoryCountOffset - optionalHeader + 4
+                && (!header.TryUInt32LittleEndian(directoryCountOffset, out var directoryCount)
+                    || (directoryCount > 0 && optionalHeaderSize >= directoryCountOffset - optionalHeader + 12
+                        && !header.TryUInt32LittleEndian(directoryCountOffset + 8, out _)));
             truncated = advertised;
         }
         else
@@ -249,17 +249,17 @@ internal static class ExecutableRules
         // The directory table begins after the fixed fields ending at 92 (PE32) or 108
         // (PE32+), which is where the NumberOfRvaAndSizes counter sits.
         var directoryBase = magic == Pe32PlusMagic ? 108 : 92;
-        // count is the entry's offset inside the optional header. The CLR entry, index 14, in
+        // The entry's offset inside the optional header. The CLR entry, index 14, in
         // PE32+ is at 108 + 4 + 14 × 8 = 224 with its size at 228, so the declared optional-header
         // size must be at least 232.
-        var count = directoryBase + 4 + index * 8;
+        var entryOffset = directoryBase + 4 + index * 8;
 
         // The entry must fall within the declared directory count and the declared optional-header
         // size, and its bytes must lie in the window. Any failure gives null, not zero.
         if (!header.TryUInt32LittleEndian(coffOffset + OptionalHeaderOffset + directoryBase, out var directoryCount)
             || directoryCount <= (uint)index
-            || optionalHeaderSize < count + 8
-            || !header.TryUInt32LittleEndian(coffOffset + OptionalHeaderOffset + count + 4, out var size))
+            || optionalHeaderSize < entryOffset + 8
+            || !header.TryUInt32LittleEndian(coffOffset + OptionalHeaderOffset + entryOffset + 4, out var size))
         {
             return null;
         }

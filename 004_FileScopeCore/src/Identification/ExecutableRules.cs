@@ -213,11 +213,10 @@ internal static class ExecutableRules
             // optional header. It is flagged when the declared size covers the count but its four
             // bytes cannot be read. It is also flagged when the count is nonzero and the declared
             // size covers the first entry, but that entry's size field at +8 cannot be read.
-            var advertised = optionalHeaderSize >= directoryCountOffset - optionalHeader + 4
+            truncated = optionalHeaderSize >= directoryCountOffset - optionalHeader + 4
                 && (!header.TryUInt32LittleEndian(directoryCountOffset, out var directoryCount)
                     || (directoryCount > 0 && optionalHeaderSize >= directoryCountOffset - optionalHeader + 12
                         && !header.TryUInt32LittleEndian(directoryCountOffset + 8, out _)));
-            truncated = advertised;
         }
         else
         {

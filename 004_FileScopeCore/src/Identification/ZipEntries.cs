@@ -55,7 +55,7 @@ internal static class ZipEntries
                 // The details carry only the part after the prefix, so
                 // "application/vnd.oasis.opendocument.text" gives "text".
                 return Refined(KnownFileTypes.OpenDocument, "its first entry, \"mimetype\", reads \"" + DisplayText.Escape(mimeType, 128) + "\"",
-                    DisplayText.Escape(mimeType["application/vnd.oasis.opendocument.".Length..], MaximumEntries));
+                    DisplayText.Escape(mimeType["application/vnd.oasis.opendocument.".Length..], 64));
             }
         }
 

@@ -86,7 +86,7 @@ public static class FileTypeDetector
         var alternatives = candidates.Skip(1).Where(candidate => candidate.Type != primary.Type).ToList();
         // Conflict means a rival at offset 0 is exactly as sure as the winner and above Low, e.g.
         // two High signatures at the start of the file. A rival that is only Medium, or found
-        // later, leaves the verdict Determined.
+        // later, leaves the verdict Identified.
         var conflict = alternatives.Exists(alternative =>
             alternative.Offset == 0 && alternative.Confidence == primary.Confidence
             && alternative.Confidence != IdentificationConfidence.Low);

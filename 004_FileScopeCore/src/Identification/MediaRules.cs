@@ -2,8 +2,8 @@
  * Checks a Header's leading bytes against fixed signatures for images, audio, video and fonts, and
  * appends a Candidate for each match to the caller's list. Detect runs five groups in a fixed
  * order and never stops early, so one file can gain several candidates, listed in the order of the
- * checks. Most matches are High; short magic values and structural guesses are added as Likely or
- * Possible instead, and each evidence string names the bytes that matched.
+ * checks. Most matches are High; short magic values and structural guesses are added as Medium or
+ * Low instead, and each evidence string names the bytes that matched.
  */
 using System.Globalization;
 
@@ -77,7 +77,7 @@ internal static class MediaRules
         if (header.StartsWith([0xFF, 0x0A]) || header.StartsWith([0x00, 0x00, 0x00, 0x0C, 0x4A, 0x58, 0x4C, 0x20, 0x0D, 0x0A, 0x87, 0x0A]))
         {
             // Both forms are tested again here only to set the confidence: the bare two-byte
-            // codestream signature is Likely, while the 12-byte container box is High.
+            // codestream signature is Medium, while the 12-byte container box is High.
             candidates.Add(new(KnownFileTypes.JpegXl,
                 header.StartsWith([0xFF, 0x0A]) ? IdentificationConfidence.Medium : IdentificationConfidence.High, 0,
                 "Starts with a JPEG XL signature."));
@@ -111,7 +111,7 @@ internal static class MediaRules
 
     /// <summary>
     /// Recognises icon and cursor directories, whose four-byte starts differ only in the type word,
-    /// and adds at most one Likely candidate.
+    /// and adds at most one Medium candidate.
     /// </summary>
     private static void DetectIconDirectory(scoped in Header header, List<Candidate> candidates)
     {
@@ -202,7 +202,7 @@ internal static class MediaRules
     private static void DetectAudioVideo(scoped in Header header, List<Candidate> candidates)
     {
         // ID3v2 versions 2 to 4 are accepted from the byte at offset 3; the tag only suggests MP3,
-        // hence Likely.
+        // hence Medium.
         if (header.StartsWith("ID3"u8) && header.TryByte(3, out var id3Version) && id3Version is >= 2 and <= 4)
         {
             candidates.Add(new(KnownFileTypes.Mp3, IdentificationConfidence.Medium, 0,
@@ -211,7 +211,7 @@ internal static class MediaRules
         else if (IsMpegAudioFrameHeader(in header))
         {
             // A bare frame header is tried only when no ID3 tag was found, and it matches by
-            // chance more easily, so it is only Possible.
+            // chance more easily, so it is only Low.
             candidates.Add(new(KnownFileTypes.Mp3, IdentificationConfidence.Low, 0,
                 "Starts with what looks like an MPEG audio frame header."));
         }

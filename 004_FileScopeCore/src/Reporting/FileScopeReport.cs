@@ -70,7 +70,7 @@ public sealed record SignatureReport(
     [property: JsonPropertyName("revocation_checked")] bool RevocationChecked)
 {
     /// <summary>
-    /// PublisherVerified is true only when the status is Verified and the signer has a non-null
+    /// PublisherVerified is true only when the status is Valid and the signer has a non-null
     /// publisher, so an unverified signature still shows its publisher but is flagged false.
     /// ErrorCode becomes 0x plus eight uppercase hex digits, so 255 reads 0x000000FF.
     /// </summary>

@@ -86,18 +86,18 @@ internal static class HandleInformation
 
         // Without file IDs, compare timestamps, attributes and size instead. Identity is
         // returned as undetermined when these metadata queries fail too.
-        if (Basic(first) is { } first2 &&
-            Basic(second) is { } second2 &&
-            Standard(first) is { } size &&
-            Standard(second) is { } size2)
+        if (Basic(first) is { } firstBasic &&
+            Basic(second) is { } secondBasic &&
+            Standard(first) is { } firstStandard &&
+            Standard(second) is { } secondStandard)
         {
             // All five values must match; a single difference, such as one byte of size, makes the
             // answer false.
-            return first2.CreationTime == second2.CreationTime &&
-                first2.LastWriteTime == second2.LastWriteTime &&
-                first2.ChangeTime == second2.ChangeTime &&
-                first2.FileAttributes == second2.FileAttributes &&
-                size.EndOfFile == size2.EndOfFile;
+            return firstBasic.CreationTime == secondBasic.CreationTime &&
+                firstBasic.LastWriteTime == secondBasic.LastWriteTime &&
+                firstBasic.ChangeTime == secondBasic.ChangeTime &&
+                firstBasic.FileAttributes == secondBasic.FileAttributes &&
+                firstStandard.EndOfFile == secondStandard.EndOfFile;
         }
 
         return null;

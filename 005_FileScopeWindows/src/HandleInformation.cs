@@ -77,8 +77,7 @@ internal static class HandleInformation
     {
         // File IDs are the strongest test: when both handles report one, the answer rests on them
         // alone and the metadata below is not consulted.
-        var firstIdentity = Identity(first);
-        if (firstIdentity is { } uniqueId &&
+        if (Identity(first) is { } uniqueId &&
             Identity(second) is { } otherUniqueId)
         {
             return uniqueId == otherUniqueId;

@@ -36,7 +36,7 @@ internal static class HandleInformation
     /// <summary>
     /// Timestamps and attributes of the opened file.
     /// </summary>
-    internal static unsafe FileScope.Windows.Interop.FileBasicInfo? Basic(SafeFileHandle handle)
+    internal static unsafe FileBasicInfo? Basic(SafeFileHandle handle)
     {
         // The struct's size is passed as the buffer length, and a failed call yields null, so
         // callers never see the unfilled out value.
@@ -48,7 +48,7 @@ internal static class HandleInformation
     /// <summary>
     /// The size of what was opened: the directory index entry can trail the data being written.
     /// </summary>
-    internal static unsafe FileScope.Windows.Interop.FileStandardInfo? Standard(SafeFileHandle handle)
+    internal static unsafe FileStandardInfo? Standard(SafeFileHandle handle)
     {
         // EndOfFile from this query is the size that IsSameFile compares when file IDs are
         // missing.
@@ -60,7 +60,7 @@ internal static class HandleInformation
     /// <summary>
     /// The file ID with its volume serial number.
     /// </summary>
-    internal static unsafe FileScope.Windows.Interop.FileIdInfo? Identity(SafeFileHandle handle)
+    internal static unsafe FileIdInfo? Identity(SafeFileHandle handle)
     {
         // Used by IsSameFile and by MarkOfTheWebReader to tie a stream or a reopened path to the
         // inspected file.
@@ -103,7 +103,7 @@ internal static class HandleInformation
     }
 
     /// <summary>Attributes and the reparse tag, which an attribute query does not provide.</summary>
-    internal static unsafe FileScope.Windows.Interop.FileAttributeTagInfo? AttributeTag(SafeFileHandle handle)
+    internal static unsafe FileAttributeTagInfo? AttributeTag(SafeFileHandle handle)
     {
         return Kernel32.GetFileAttributeTagInfo(handle, FileAttributeTagInfoClass, out FileAttributeTagInfo info, (uint)sizeof(FileAttributeTagInfo))
             ? info

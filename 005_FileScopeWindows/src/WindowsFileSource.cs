@@ -264,18 +264,18 @@ public sealed class WindowsFileSource : IFileSource
         // Example: a request through C:\PROGRA~1\app.exe whose long form is C:\Program
         // Files\app.exe keeps the name app.exe but gets the long spelling as its displayed full
         // path.
-        var long_ = HandleInformation.LongPath(exactPath);
-        if (long_ is null || string.Equals(long_, exactPath, StringComparison.Ordinal))
+        var longPath = HandleInformation.LongPath(exactPath);
+        if (longPath is null || string.Equals(longPath, exactPath, StringComparison.Ordinal))
         {
             return metadata;
         }
 
-        var name = Path.GetFileName(long_);
+        var name = Path.GetFileName(longPath);
         return name.Length == 0 ? metadata : metadata with
         {
             Name = name,
             Extension = FileNames.ExtensionOf(name),
-            FullPath = ExtendedLengthPath.ForDisplay(long_),
+            FullPath = ExtendedLengthPath.ForDisplay(longPath),
         };
     }
 

@@ -97,7 +97,7 @@ internal static class MarkOfTheWebReader
             var identity = HandleInformation.Identity(file);
             // True only for paths that start with the extended UNC prefix, compared ignoring case;
             // the share-specific checks below depend on it.
-            var extendedPath = filePath.StartsWith(ExtendedLengthPath.UncPrefix, StringComparison.OrdinalIgnoreCase);
+            var onShare = filePath.StartsWith(ExtendedLengthPath.UncPrefix, StringComparison.OrdinalIgnoreCase);
 
             switch (status)
             {
@@ -111,7 +111,7 @@ internal static class MarkOfTheWebReader
                     }
 
                     // A share that reports no file IDs cannot tie the stream to the inspected file.
-                    return extendedPath ? NotConfirmed() : ReadStream(stream);
+                    return onShare ? NotConfirmed() : ReadStream(stream);
 
                 // A local file's missing stream is reported as absent directly. On a share the
                 // path is reopened and its ID compared, and an unknown identity there yields
@@ -120,7 +120,7 @@ internal static class MarkOfTheWebReader
                 case StatusObjectPathNotFound:
                     // On a share the name may meanwhile lead to a different file; confirm it does
                     // not before reporting that the stream is absent.
-                    if (!extendedPath || StillTheSameFile(filePath, identity))
+                    if (!onShare || StillTheSameFile(filePath, identity))
                     {
                         return new MarkOfTheWebResult { Status = MarkOfTheWebStatus.Absent };
                     }

@@ -222,13 +222,13 @@ internal static class PathWalker
                         // The attributes come from the handle opened for this component, not from
                         // a second lookup by name.
                         var handleAttributes = (FileAttributes)tag.FileAttributes;
-                        bool linksHere = handleAttributes.HasFlag(FileAttributes.ReparsePoint);
+                        bool isReparsePoint = handleAttributes.HasFlag(FileAttributes.ReparsePoint);
 
                         // Only name surrogates lead somewhere else; other reparse points are opened
                         // through. A surrogate whose target cannot be read is still a link, so a
                         // missing or corrupt buffer does not make the redirect vanish - only its
                         // destination, which is read separately below.
-                        bool redirectIt = linksHere && WindowsFileSource.IsNameSurrogate(tag.ReparseTag);
+                        bool redirectIt = isReparsePoint && WindowsFileSource.IsNameSurrogate(tag.ReparseTag);
                         ReparsePoints.LinkTarget? link = redirectIt
                             ? ReparsePoints.Read(opened)
                             : null;
@@ -243,7 +243,7 @@ internal static class PathWalker
                                 HandleInformation.Standard(opened) is { } standard
                                     ? standard.EndOfFile
                                     : null,
-                                linksHere, link is { } linked ? ReparsePoints.Display(linkPath, linked) : null);
+                                isReparsePoint, link is { } linked ? ReparsePoints.Display(linkPath, linked) : null);
 
                         if (redirectIt)
                             return Redirect(link, linkPath, components.AsSpan(index + 1), atEntry: record);
@@ -279,7 +279,7 @@ internal static class PathWalker
                             // reopening the held handle. A plain file is opened again by name from
                             // the held folder, and OpenFile then checks that it is still not a
                             // link.
-                            return Done(linksHere
+                            return Done(isReparsePoint
                                 ? OpenContent(opened, record)
                                 : OpenFile(folder, name, record));
                         }
@@ -287,7 +287,7 @@ internal static class PathWalker
                         // The folder's handle becomes the one the next part is opened from. A folder
                         // that is itself a reparse point is opened again through it instead.
                         SafeFileHandle kept = opened;
-                        if (linksHere)
+                        if (isReparsePoint)
                         {
                             // Because the reparse-point option is left out, this handle opens
                             // through the reparse point instead of opening it as a link.

@@ -236,7 +236,7 @@ internal static class AuthenticodeVerifier
     {
         // Only the first 64 KiB of the file are handed to CertificateTableSize, so nothing
         // declared beyond that offset is examined.
-        const int headerLength = 65536;
+        const int headerLength = FileTypeDetector.HeaderLength;
         // The rented array may be longer than requested, which is why every span below is cut to
         // headerLength or to collected.
         var buffer = ArrayPool<byte>.Shared.Rent(headerLength);

@@ -67,7 +67,7 @@ internal static class MarkOfTheWebReader
     private const uint FileFlagOpenNoRecall = 0x00100000;
 
     /// <summary>The largest stream content handed to the parser; anything longer is reported as truncated.</summary>
-    private const int MaximumStreamLength = 65536;
+    private const int MaximumStreamLength = ZoneIdentifierParser.MaximumBytes;
 
     /// <summary>
     /// Reads the <c>Zone.Identifier</c> stream of the inspected file through its own handle rather than

@@ -172,9 +172,9 @@ internal static class PathWalker
                 // reported for the root handle, so a drive letter whose final path is a UNC path
                 // counts as a share. A root whose final path cannot be read is treated as a share
                 // too.
-                _onShare = path.StartsWith(@"\\?\UNC\", StringComparison.OrdinalIgnoreCase)
+                _onShare = path.StartsWith(ExtendedLengthPath.UncPrefix, StringComparison.OrdinalIgnoreCase)
                     || HandleInformation.FinalPath(folder) is not { } drive
-                    || drive.StartsWith(@"\\?\UNC\", StringComparison.OrdinalIgnoreCase);
+                    || drive.StartsWith(ExtendedLengthPath.UncPrefix, StringComparison.OrdinalIgnoreCase);
 
                 for (int index = 0; index < components.Length; index++)
                 {

@@ -235,7 +235,7 @@ public sealed class WindowsFileSource : IFileSource
 
         // The final path can only turn the network flag on, for example when the open ended up on
         // a share; it never clears a value set earlier.
-        if (finalPath.StartsWith(@"\\?\UNC\", StringComparison.OrdinalIgnoreCase))
+        if (finalPath.StartsWith(ExtendedLengthPath.UncPrefix, StringComparison.OrdinalIgnoreCase))
         {
             metadata = metadata with { IsNetworkPath = true };
         }
@@ -286,7 +286,7 @@ public sealed class WindowsFileSource : IFileSource
     /// </summary>
     internal static bool HasFileSystemRoot(string extendedPath)
     {
-        const string prefix = @"\\?\";
+        const string prefix = ExtendedLengthPath.Prefix;
         if (!extendedPath.StartsWith(prefix, StringComparison.Ordinal))
         {
             return false;
@@ -403,7 +403,7 @@ public sealed class WindowsFileSource : IFileSource
     /// </summary>
     static bool? IsNetworkPath(string extendedPath)
     {
-        const string prefix = @"\\?\";
+        const string prefix = ExtendedLengthPath.Prefix;
         if (extendedPath.StartsWith(prefix + @"UNC\", StringComparison.OrdinalIgnoreCase))
         {
             return true;

@@ -255,8 +255,7 @@ internal static class ReparsePoints
             return 0;
         }
 
-        if (MemoryExtensions.StartsWith(extendedPath.AsSpan(prefixLength), @"UNC\".AsSpan(),
-                StringComparison.OrdinalIgnoreCase))
+        if (extendedPath.AsSpan(prefixLength).StartsWith(@"UNC\", StringComparison.OrdinalIgnoreCase))
         {
             // Example: in \\?\UNC\srv\share\dir\l the search from index 8 finds the separator
             // after srv at 11 and the one after share at 17, giving 18 and the root

@@ -44,10 +44,6 @@ internal static class PathWalker
     private const uint OptionNonDirectoryFile = 0x40;
     private const uint OptionSequentialOnly = 0x4;
 
-    // The reparse tags of junctions and symbolic links, the only links the walk follows.
-    private const uint TagMountPoint = 0xA0000003;
-    private const uint TagSymbolicLink = 0xA000000C;
-
     // NTSTATUS values the walk tells apart before mapping the rest to Win32 errors.
     private const int StatusSharingViolation = unchecked((int)0xC0000043u);
     private const int StatusDeletePending = unchecked((int)0xC0000056u);
@@ -362,8 +358,8 @@ internal static class PathWalker
 
             // Of the name surrogates, only these two tags are followed; any other surrogate tag is
             // refused below.
-            bool aimsAtFileSystem = tag == TagMountPoint
-                || tag == TagSymbolicLink;
+            bool aimsAtFileSystem = tag == ReparsePoints.MountPointTag
+                || tag == ReparsePoints.SymbolicLinkTag;
 
             if (!aimsAtFileSystem)
             {

@@ -15,8 +15,7 @@ namespace FileScope.Windows;
 
 /// <summary>
 /// Reads the reparse data of entries the path walk opens with the reparse point open option, so the link
-/// itself is what gets inspected, and works out where a link points (docs/02-inspection-model.md, "Absent
-/// data must not be guessed").
+/// itself is what gets inspected, and works out where a link points, never guessing at absent data.
 /// </summary>
 internal static class ReparsePoints
 {
@@ -41,7 +40,7 @@ internal static class ReparsePoints
     /// Reads the reparse data of an open entry in the same form <see cref="LinkTarget.Substitute"/> documents.
     /// The handle must have been opened with the reparse point open option, or Windows resolves the link on
     /// the way in and the data is the target's, not the entry's. Returns null when Windows does not answer:
-    /// the effect of a link that cannot be read is unknown, which is ambiguous (docs/02-inspection-model.md).
+    /// the effect of a link that cannot be read is unknown, which is ambiguous.
     /// </summary>
     internal static unsafe LinkTarget? Read(SafeFileHandle entry)
     {
@@ -158,8 +157,8 @@ internal static class ReparsePoints
 
     /// <summary>
     /// What to show for a link's target: the recorded path text when <see cref="Resolve"/> cannot say where it
-    /// lies or the target is relative, never a guess (docs/02-inspection-model.md, "Absent data must not be
-    /// guessed"); an absolute target that resolves is shown in the display spelling.
+    /// lies or the target is relative, never a guess; an absolute target that resolves is shown in the display
+    /// spelling.
     /// </summary>
     internal static string? Display(string linkPath, LinkTarget target)
     {

@@ -18,7 +18,7 @@ using Microsoft.Win32.SafeHandles;
 namespace FileScope.Windows;
 
 /// <summary>
-/// The real file source on Windows (docs/02-inspection-model.md). Every fact about the file (size, times,
+/// The real file source on Windows. Every fact about the file (size, times,
 /// attributes, link count, file system, final path) is read here from the handle that was opened and handed
 /// to Core, so Core never performs filesystem I/O and every outcome stays testable against a fake source.
 ///
@@ -86,7 +86,7 @@ public sealed class WindowsFileSource : IFileSource
         }
         if (NamesAlternateStream(extendedPath))
         {
-            // The path names a stream of a file (docs/02-inspection-model.md): opening one lets it be
+            // The path names a stream of a file: opening one lets it be
             // read, recorded and reported as if it were the file itself.
             return FileOpenOutcome.Failed(InspectionStatus.InvalidPath,
                 "The path names an alternate data stream (it contains a colon after the drive). FileScope inspects "
@@ -427,7 +427,7 @@ public sealed class WindowsFileSource : IFileSource
 }
 
 /// <summary>
-/// Windows implementation of a held file (docs/02-inspection-model.md). Reads go to the held handle at an
+/// Windows implementation of a held file. Reads go to the held handle at an
 /// explicit offset; the signature check reopens the file by its final path and goes ahead only when that
 /// name still leads to the held file.
 /// </summary>
@@ -496,7 +496,7 @@ internal sealed class WindowsInspectableFile : IInspectableFile, IDisposable
 
     /// <summary>
     /// Opens the recorded final path a second time and checks the signature only if that name still leads
-    /// to the held file: an identity mismatch means the name now resolves elsewhere (signatures.md).
+    /// to the held file: an identity mismatch means the name now resolves elsewhere.
     /// </summary>
     public SignatureResult VerifySignature(CancellationToken cancellationToken)
     {
@@ -511,7 +511,7 @@ internal sealed class WindowsInspectableFile : IInspectableFile, IDisposable
         }
 
         // A rename away and an unrelated file appearing at the same final path both mean the name no
-        // longer leads to the held file (signatures.md).
+        // longer leads to the held file.
         if (HandleInformation.IsSameFile(_handle, probe) is not true)
         {
             // IsSameFile returning null, meaning it could not tell, is treated like a mismatch.
@@ -541,7 +541,7 @@ internal sealed class WindowsInspectableFile : IInspectableFile, IDisposable
                     + new Win32Exception(error).Message,
     };
 
-    // The file under one name is not the file that was opened (signatures.md).
+    // The file under one name is not the file that was opened.
     internal static SignatureResult NameLeadsElsewhere() => new()
     {
         Status = SignatureStatus.Inaccessible,

@@ -32,7 +32,7 @@ namespace FileScope.Windows;
 /// </summary>
 public sealed class WindowsFileSource : IFileSource
 {
-    // Not among the published attribute constants: they mark a cloud file whose contents are not on
+    // Not among the members of FileAttributes: they mark a cloud file whose contents are not on
     // this computer.
     const FileAttributes RecallOnOpen = (FileAttributes)0x00040000;
     /// <summary>

@@ -1,5 +1,5 @@
 /*
- * Stand-in for 005's NativeLibraryPolicy on machines that are not Windows. There is no Windows
+ * Stand-in for FileScope.Windows' NativeLibraryPolicy off Windows. There is no Windows
  * library search order here, so there is nothing to restrict.
  */
 namespace FileScope.Windows;

@@ -1,5 +1,5 @@
 /*
- * Stand-in for 005's WindowsFileSource on machines that are not Windows. It opens a path with
+ * Stand-in for FileScope.Windows' WindowsFileSource off Windows. It opens a path with
  * .NET's portable file calls, sharing reads only as Windows does, and reads metadata, bytes and
  * version stamps from the opened handle. There are no alternate data streams here, so the
  * Zone.Identifier stream stands as the sibling file "name:Zone.Identifier". Authenticode is not

@@ -1,5 +1,5 @@
 /*
- * Stand-in for 005's WindowsFileInspector on machines that are not Windows: Core's real
+ * Stand-in for FileScope.Windows' WindowsFileInspector off Windows: Core's real
  * FileInspector over the portable file source beside it.
  */
 using FileScope.Contracts;

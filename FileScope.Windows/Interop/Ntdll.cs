@@ -11,7 +11,7 @@ using Microsoft.Win32.SafeHandles;
 namespace FileScope.Windows.Interop;
 
 /// <summary>
-/// The ntdll.dll calls that 005 makes, as the native API documentation declares them.
+/// The ntdll.dll calls that FileScope.Windows makes, as the native API documentation declares them.
 /// </summary>
 internal static unsafe partial class Ntdll
 {

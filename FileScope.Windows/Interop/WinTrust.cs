@@ -11,7 +11,7 @@ using Microsoft.Win32.SafeHandles;
 namespace FileScope.Windows.Interop;
 
 /// <summary>
-/// The wintrust.dll functions that 005 calls, as the Win32 documentation declares them.
+/// The wintrust.dll functions that FileScope.Windows calls, as the Win32 documentation declares them.
 /// </summary>
 internal static partial class WinTrust
 {
